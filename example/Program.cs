@@ -1,0 +1,8 @@
+// The start: plays the game's part. Loads the plug-ins from the game folder given, then runs one
+// host command a line from standard input ("help" lists them).
+var root = args.Length > 0 ? args[0] : "example/game";
+StandIn.Host.Start(root,
+    typeof(GTFO.API.APIPlugin),
+    typeof(ExtraObjectiveSetup.EntryPoint),
+    typeof(SupplyCrate.Plugin));
+while (Console.ReadLine() is { } line) StandIn.Host.Run(line);
