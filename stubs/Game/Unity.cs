@@ -16,6 +16,8 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
 
+        public HideFlags hideFlags { get; set; }
+
         public int GetInstanceID() => m_id;
 
         /// <summary>Destroys the object at the end of the frame, as the engine does.</summary>
@@ -38,6 +40,16 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
+
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            if (!instantiateInWorldSpace) return Instantiate(original, parent);
+            var copy = (T)original.CloneObject(null);
+            var from = (original as GameObject ?? (original as Component)?.gameObject)?.transform;
+            var to = (copy as GameObject ?? (copy as Component)?.gameObject)?.transform;
+            if (from != null && to != null) { to.SetPositionAndRotation(from.position, from.rotation); to.SetParent(parent, true); }
+            return copy;
+        }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -70,6 +82,9 @@ namespace UnityEngine
 
         public override string ToString() => $"{name} ({GetType().Name})";
     }
+
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public class Component : Object
     {
@@ -421,6 +436,8 @@ namespace UnityEngine
         public Material[] materials { get; set; } = Array.Empty<Material>();
         public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Bounds bounds => new(transform.position, transform.lossyScale);
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
     }
 
     public class SpriteRenderer : Renderer
@@ -553,12 +570,13 @@ namespace StandIn
 
         internal static void Report(object who, string method, Exception e) => Console.WriteLine($"[Error  :   Engine] {who} {method}: {e}");
 
-        /// <summary>Advances time by dt in one frame: Update, coroutines, LateUpdate, frame hooks.</summary>
+        /// <summary>Advances time by dt in one frame: triggers, Update, coroutines, LateUpdate, frame hooks.</summary>
         public static void Step(float dt)
         {
             UnityEngine.Time.deltaTime = dt;
             UnityEngine.Time.time += dt;
             UnityEngine.Time.frameCount++;
+            Triggers.Step();
             s_behaviours.RemoveAll(b => b.m_destroyed);
             var live = s_behaviours.ToArray();
             foreach (var b in live) b.Tick("Update");
@@ -571,6 +589,7 @@ namespace StandIn
             foreach (var b in live) b.Tick("LateUpdate");
             OnFrame?.Invoke(dt);
             EndOfFrame();
+            UnityEngine.Input.EndFrame();
         }
 
         /// <summary>Advances seconds in steps of at most dt.</summary>
@@ -637,7 +656,8 @@ namespace UnityEngine
                     var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes)
                         .FirstOrDefault(t => (t.FullName == typeName || t.Name == typeName) && typeof(Component).IsAssignableFrom(t));
                     if (type == null) throw new InvalidDataException($"placeholder bundle: unknown component '{typeName}'");
-                    go.AddComponentInternal(type);
+                    // A mesh in a placeholder bundle is a blank mesh named after its object.
+                    if (go.AddComponentInternal(type) is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
                 }
             if (parent != null) go.transform.SetParent(parent, false);
             if (node.TryGetProperty("children", out var children))

@@ -100,6 +100,21 @@ namespace UnityEngine
             return Euler(pitch, yaw, 0);
         }
 
+        /// <summary>The rotation whose forward is forward and whose up lies in the plane of forward and upwards.</summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            var f = forward.normalized;
+            var r = Vector3.Cross(upwards, f).normalized;
+            if (f == Vector3.zero || r == Vector3.zero) return LookRotation(forward);
+            var u = Vector3.Cross(f, r);
+            // The rotation matrix has columns r, u, f.
+            float trace = r.x + u.y + f.z;
+            if (trace > 0f) { float s = MathF.Sqrt(trace + 1f) * 2f; return new((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, s / 4f); }
+            if (r.x > u.y && r.x > f.z) { float s = MathF.Sqrt(1f + r.x - u.y - f.z) * 2f; return new(s / 4f, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s); }
+            if (u.y > f.z) { float s = MathF.Sqrt(1f + u.y - r.x - f.z) * 2f; return new((u.x + r.y) / s, s / 4f, (f.y + u.z) / s, (f.x - r.z) / s); }
+            { float s = MathF.Sqrt(1f + f.z - r.x - u.y) * 2f; return new((f.x + r.z) / s, (f.y + u.z) / s, s / 4f, (r.y - u.x) / s); }
+        }
+
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -215,5 +230,15 @@ namespace UnityEngine
         public static bool Approximately(float a, float b) => MathF.Abs(a - b) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-6f);
         public static float MoveTowards(float cur, float target, float maxDelta) => MathF.Abs(target - cur) <= maxDelta ? target : cur + MathF.Sign(target - cur) * maxDelta;
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
+        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
+    }
+
+    public static class Random
+    {
+        // Seeded once, so a run of the example repeats.
+        private static readonly System.Random s_random = new(1);
+
+        /// <summary>An int in [minInclusive, maxExclusive); min when the range is empty.</summary>
+        public static int RandomRangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
     }
 }
