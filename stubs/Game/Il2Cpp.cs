@@ -19,6 +19,27 @@ namespace Il2CppInterop.Runtime.InteropTypes
     }
 }
 
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    /// <summary>An IL2CPP array: a managed array here, which converts to it implicitly.</summary>
+    public class Il2CppArrayBase<T> : IEnumerable<T>
+    {
+        private readonly T[] m_items;
+        public Il2CppArrayBase(T[] items) => m_items = items;
+        public int Length => m_items.Length;
+        public T this[int index] { get => m_items[index]; set => m_items[index] = value; }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)m_items).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => m_items.GetEnumerator();
+        public static implicit operator Il2CppArrayBase<T>(T[] items) => new(items);
+    }
+}
+
+namespace Il2CppInterop.Runtime.Attributes
+{
+    /// <summary>Keeps the namespace that plug-ins import; nothing of it is called here.</summary>
+    internal static class NamespaceMarker { }
+}
+
 namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
