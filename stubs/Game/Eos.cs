@@ -27,6 +27,9 @@ namespace ExtraObjectiveSetup
 
         /// <summary>Hands out replicator ids, one per call, never 0.</summary>
         public static uint AllotReplicatorID() => s_next++;
+
+        /// <summary>An id for a replicator that outlives levels; from the same sequence, so ids never clash.</summary>
+        public static uint AllotForeverReplicatorID() => s_next++;
     }
 }
 

@@ -35,10 +35,14 @@ namespace GTFO.API
         public static event Action? OnManagersSetup;
         public static event Action? OnAssetsLoaded;
         public static event Action? OnExpeditionStarted;
+        public static event Action? OnCheckpointReached;
+        public static event Action? OnCheckpointReloaded;
 
         public static void RaiseManagersSetup() => OnManagersSetup?.Invoke();
         public static void RaiseAssetsLoaded() => OnAssetsLoaded?.Invoke();
         public static void RaiseExpeditionStarted() => OnExpeditionStarted?.Invoke();
+        public static void RaiseCheckpointReached() => OnCheckpointReached?.Invoke();
+        public static void RaiseCheckpointReloaded() => OnCheckpointReloaded?.Invoke();
     }
 
     public sealed class ApiStatusInfo
@@ -61,6 +65,19 @@ namespace GTFO.API
             s_events[eventName] = (typeof(T), (sender, payload) => onReceive(sender, (T)payload));
         }
 
+        /// <summary>An event whose payload is raw bytes (printed and injected as UTF-8 text).</summary>
+        public static void RegisterFreeSizedEvent(string eventName, Action<ulong, byte[]> onReceive)
+        {
+            if (s_events.ContainsKey(eventName)) throw new ArgumentException($"An event named {eventName} is already registered");
+            s_events[eventName] = (typeof(byte[]), (sender, payload) => onReceive(sender, (byte[])payload));
+        }
+
+        public static void InvokeFreeSizedEvent(string eventName, byte[] payload, SNet_Player target, SNet_ChannelType channelType = SNet_ChannelType.GameOrderCritical)
+        {
+            if (!s_events.ContainsKey(eventName)) throw new InvalidOperationException($"Event {eventName} is not registered");
+            Console.WriteLine($"[Net] send {eventName} to {target.NickName}: {System.Text.Encoding.UTF8.GetString(payload)}");
+        }
+
         public static void InvokeEvent<T>(string eventName, T payload, SNet_ChannelType channelType = SNet_ChannelType.GameOrderCritical) where T : struct
             => Send(eventName, payload, "all");
 
@@ -76,11 +93,11 @@ namespace GTFO.API
             Console.WriteLine($"[Net] send {eventName} to {to}: {JsonSerializer.Serialize(payload, s_json)}");
         }
 
-        /// <summary>Host: a message from another peer (its sender lookup) reaches the handler.</summary>
+        /// <summary>Host: a message from another peer (its sender lookup) reaches the handler; a free-sized one's bytes are the UTF-8 of json.</summary>
         public static void Inject(string eventName, ulong sender, string json)
         {
             if (!s_events.TryGetValue(eventName, out var ev)) throw new InvalidOperationException($"Event {eventName} is not registered");
-            ev.Handler(sender, JsonSerializer.Deserialize(json, ev.Type, s_json)!);
+            ev.Handler(sender, ev.Type == typeof(byte[]) ? System.Text.Encoding.UTF8.GetBytes(json) : JsonSerializer.Deserialize(json, ev.Type, s_json)!);
         }
     }
 
@@ -172,9 +189,9 @@ namespace GTFO.API.Utilities
 
         static LiveEdit() => StandIn.Frames.OnFrame += _ => Flush();
 
-        public static LiveEditListener CreateListener(string path, string filter, bool includeSubDirectories)
+        public static LiveEditListener CreateListener(string path, string filter, bool includeSubFolders)
         {
-            var l = new LiveEditListener(path, filter, includeSubDirectories);
+            var l = new LiveEditListener(path, filter, includeSubFolders);
             s_listeners.Add(l);
             return l;
         }
