@@ -97,6 +97,11 @@ internal sealed class MELDARIALaserRoomComponent : MonoBehaviour
     private Vector3 _centerOffsetFromStart;
     private LaserMovementAnchor _movementAnchor;
 
+    /// <summary>
+    /// The beam endpoint that the waypoints of a MOVABLE beam describe.
+    /// </summary>
+    private enum LaserMovementAnchor { Start, End }
+
     private StateReplicator<MELDARIALaserRoomSyncState>? _stateReplicator;
 
     internal MELDARIALaserRoomDefinition? Definition;

@@ -32,6 +32,7 @@ namespace AldeTor
             try
             {
                 MELDARIAReviveEventGroupManager.Current.OnPlayerDown(__instance.m_owner);
+                MELDARIADeathEventGroupManager.Current.OnPlayerDown(__instance.m_owner);
             }
             catch (Exception ex)
             {

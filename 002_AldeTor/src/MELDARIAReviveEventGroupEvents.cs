@@ -16,7 +16,7 @@ internal static class MELDARIAReviveEventGroupEvents
     {
         // This check comes before the Enabled test, so disabling a group goes through the same
         // gate as registering one.
-        if (!MELDARIANetworkEventProxy.EnsureHostExecution(eventData.Type, eventData))
+        if (!MELDARIANetworkEventProxy.EnsureHostExecution((MELDARIACustomEventType)eventData.Type, eventData))
         {
             return;
         }

@@ -8,7 +8,7 @@ namespace AldeTor;
 /// </summary>
 internal sealed class MELDARIATimedTerminalSequenceDriver : MonoBehaviour
 {
-    private static MELDARIATimedTerminalSequenceDriver _instance;
+    private static MELDARIATimedTerminalSequenceDriver? _instance;
 
     /// <summary>
     /// Il2Cpp must know the injected type before AddComponent can create it.
@@ -31,6 +31,8 @@ internal sealed class MELDARIATimedTerminalSequenceDriver : MonoBehaviour
         var go = new GameObject("MELDARIA_TimedTerminalSequenceDriver");
         // Hidden and not saved, so it never shows in the scene hierarchy or gets written out.
         go.hideFlags = HideFlags.HideAndDontSave;
+        // HideAndDontSave and DontDestroyOnLoad keep the driver out of the hierarchy and alive
+        // across scene loads, so ticking never stops.
         DontDestroyOnLoad(go);
         _instance = go.AddComponent<MELDARIATimedTerminalSequenceDriver>();
         return _instance;

@@ -9,6 +9,9 @@ namespace AldeTor;
 [HarmonyPatch]
 internal static class MELDARIATimedTerminalSequenceGuiPatch
 {
+    /// <summary>
+    /// Runs after every LG_ComputerTerminal.Update call, once per terminal each frame.
+    /// </summary>
     [HarmonyPatch(typeof(LG_ComputerTerminal), nameof(LG_ComputerTerminal.Update))]
     [HarmonyPostfix]
     private static void Post_LG_ComputerTerminal_Update(LG_ComputerTerminal __instance)

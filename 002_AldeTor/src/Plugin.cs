@@ -48,7 +48,7 @@ namespace AldeTor
             // Both are subscribed here and run later, when GTFO-API raises these asset events, not
             // during Load.
             AssetAPI.OnStartupAssetsLoaded += _buttonYeeter.Initialize;
-            AssetAPI.OnAssetBundlesLoaded += MELDARIAPort.Assets.Init;
+            AssetAPI.OnAssetBundlesLoaded += MELDARIAAssets.Init;
 
             MELDARIAType2003SidecarStore.ScanDiskForDefinitions();
             MELDARIAType2004SidecarStore.ScanDiskForDefinitions();
@@ -56,6 +56,7 @@ namespace AldeTor
             MELDARIAReviveSidecarStore.ScanDiskForDefinitions();
             MELDARIAJsonConfig.LoadOrCreate(Log, init: true);
             MELDARIAJsonConfig.ApplyInstantReloadMode(Log);
+            MELDARIAWatermark.Initialize();
             TONativeMapObjectManager.Current.Init();
             MELDARIACustomEventRegistry.RegisterDefaults();
             MELDARIAOptimizationManager.Init();

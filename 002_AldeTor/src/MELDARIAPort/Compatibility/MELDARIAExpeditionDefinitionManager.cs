@@ -10,6 +10,7 @@ using GTFO.API.Utilities;
 namespace AldeTor.MELDARIAPort.Compatibility;
 
 /// <summary>
+/// EOS-style generic expedition definition manager adapted for MELDARIA-owned definition storage.
 /// Holds one definition per MainLevelLayout. Files are read at construction and re-read on change.
 /// </summary>
 public abstract class MELDARIAExpeditionDefinitionManager<T>
@@ -31,6 +32,8 @@ where T : new()
         DEFINITION_PATH = MELDARIAConfigPaths.GetFeaturePath(featureName);
         Directory.CreateDirectory(DEFINITION_PATH);
 
+        // Written only when absent, so edits survive restarts. It also matches the *.json scan
+        // below and loads like any definition.
         string templatePath = Path.Combine(DEFINITION_PATH, "Template.json");
         if (!File.Exists(templatePath))
         {
@@ -74,6 +77,7 @@ where T : new()
 
     private void AddDefinitions(GenericExpeditionDefinition<T>? definition)
     {
+        // Deserializing the literal JSON null yields null, which is ignored.
         if (definition is null) return;
 
         // When two files share a layout, whichever is read later wins.

@@ -12,6 +12,8 @@ internal static class MELDARIAExtraEvents
     {
         string name = e.WorldEventObjectFilter;
         // The slot index is reused as the animation type's integer value.
+        // Same mapping as MELDARIAEventAdapters: the slot index integer is read as a
+        // VisualAnimationType.
         VisualGOAnimation.VisualAnimationType type = (VisualGOAnimation.VisualAnimationType)e.SustainedEventSlotIndex;
 
         VisualManager.Current.ToggleVisualAnimationType(name, type);

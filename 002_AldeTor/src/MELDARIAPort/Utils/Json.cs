@@ -28,6 +28,9 @@ internal static class Json
         return EOSJson.Serialize(value);
     }
 
+    /// <summary>
+    /// Reads the whole file at once. Missing-file and parse exceptions propagate to the caller.
+    /// </summary>
     public static void Load<T>(string filePath, out T config)
     where T : new()
     {

@@ -5,7 +5,7 @@ using LevelGeneration;
 namespace AldeTor.MELDARIAPort.VanillaFix;
 
 [HarmonyPatch]
-internal class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerator
+internal partial class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerator
 {
     /// <summary>
     /// As a prefix this runs before the door applies the new state, so m_lastState still holds the
@@ -13,7 +13,7 @@ internal class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerator
     /// </summary>
     [HarmonyPrefix]
     [HarmonyPatch(typeof(LG_SecurityDoor), nameof(LG_SecurityDoor.OnSyncDoorStatusChange))]
-    private static void Pre_OnSyncDoorStatusChange(LG_SecurityDoor __instance, pDoorState state, bool isRecall)
+    private static void Pre_OnSyncDoorStatusChange_Powergenerator(LG_SecurityDoor __instance, pDoorState state, bool isRecall)
     {
         var status = state.status;
         if (status is eDoorStatus.Unlocked or eDoorStatus.Open or eDoorStatus.Opening)

@@ -5,7 +5,7 @@ using LevelGeneration;
 namespace AldeTor.MELDARIAPort.VanillaFix;
 
 [HarmonyPatch]
-internal class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerator
+internal partial class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerator
 {
     // Locker의 Complex Resource (chained Puzzle) 를 1개 이상 요구하고,
     // chained Puzzle 에 Powergenerator가 LinkedtoMachine으로 등록된 상태에서
