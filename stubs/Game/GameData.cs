@@ -21,6 +21,8 @@ namespace GameData
         public static T? GetBlock(string name) => s_blocks.FirstOrDefault(b => b.name == name);
         public static uint GetBlockID(string name) => GetBlock(name)?.persistentID ?? 0;
         public static bool HasBlock(uint id) => GetBlock(id) != null;
+        public static bool HasBlock(string name) => GetBlock(name) != null;
+        public static string GetBlockName(uint id) => GetBlock(id)?.name ?? "";
         public static T[] GetAllBlocks() => s_blocks.Where(b => b.internalEnabled).ToArray();
         public static T[] GetAllBlocksForEditor() => s_blocks.ToArray();
 
@@ -84,6 +86,27 @@ namespace GameData
     {
         public string GearJSON { get; set; } = "";
         public eOfflineGearType Type { get; set; }
+    }
+
+    /// <summary>The player's stats; block 1 is the one the game uses (defaults when the file has none).</summary>
+    public class PlayerDataBlock : GameDataBlockBase<PlayerDataBlock>
+    {
+        public float health { get; set; } = 25f;
+        public float AmmoStandardInitial { get; set; } = 300f;
+        public float AmmoSpecialInitial { get; set; } = 150f;
+        public float AmmoClassInitial { get; set; } = 100f;
+        public float walkMoveSpeed { get; set; } = 2.5f;
+        public float runMoveSpeed { get; set; } = 5f;
+
+        private static readonly PlayerDataBlock s_default = new() { persistentID = 1, name = "Default" };
+
+        public static PlayerDataBlock Current => GetBlock(1) ?? s_default;
+    }
+
+    public class ChainedPuzzleDataBlock : GameDataBlockBase<ChainedPuzzleDataBlock>
+    {
+        public string PublicAlarmName { get; set; } = "";
+        public bool TriggerAlarmOnActivate { get; set; }
     }
 
     public enum eOfflineGearType { StandardInventory, RundownSpecificInventory, DebugInventory }

@@ -15,6 +15,7 @@ namespace SNetwork
         public Player.PlayerAgent? PlayerAgent { get; internal set; }
         public bool HasPlayerAgent => PlayerAgent;
         public int PlayerSlotIndex() => Slot;
+        public string GetName() => NickName;
         public override string ToString() => $"{NickName} ({Lookup})";
     }
 
@@ -26,6 +27,7 @@ namespace SNetwork
 
         public static bool IsMaster => s_isMaster;
         public static bool IsInLobby => s_players.Count > 0;
+        public static bool HasMaster => Master != null;
         public static SNet_Player LocalPlayer => s_players.FirstOrDefault(p => p.IsLocal) ?? AddPlayer(0, "Player0", true);
         public static SNet_Player? Master => s_isMaster ? LocalPlayer : s_players.FirstOrDefault(p => p.Slot == s_masterSlot);
         public static IReadOnlyList<SNet_Player> Players => s_players;
@@ -53,5 +55,33 @@ namespace SNetwork
             s_players.Add(p);
             return p;
         }
+    }
+
+    public static class SNetStructs
+    {
+        public struct pPlayer
+        {
+            public ulong lookup;
+            public bool TryGetPlayer(out SNet_Player player) => SNet.TryGetPlayer(lookup, out player);
+        }
+    }
+
+    /// <summary>A game object's replicated state: the master's changes go to every peer.</summary>
+    public class SNet_StateReplicator<TState> where TState : struct
+    {
+        public TState State { get; private set; }
+
+        /// <summary>Changes the state here only.</summary>
+        public void SetStateUnsynced(TState state) => State = state;
+
+        public void SetState(TState state) => State = state;
+    }
+
+    /// <summary>A game packet type; sending one prints it.</summary>
+    public class SNet_Packet<T> where T : struct
+    {
+        private readonly string m_name;
+        public SNet_Packet(string name) => m_name = name;
+        public void Send(T data) => Console.WriteLine($"[Net] game packet {m_name}: {System.Text.Json.JsonSerializer.Serialize(data, new System.Text.Json.JsonSerializerOptions { IncludeFields = true, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } })}");
     }
 }
