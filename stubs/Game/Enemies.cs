@@ -42,7 +42,7 @@ namespace Enemies
             m_screamTime += Time.deltaTime;
             if (m_screamTime < 1f) return;
             m_screamTime = 0f;
-            Console.WriteLine($"[Game] scout {m_enemyAgent.name} screams at {target.name}");
+            Console.WriteLine($"[Game] scout {m_enemyAgent.name} screams at {(target is PlayerAgent p ? p.PlayerName : target.name)}");
         }
     }
 
@@ -59,7 +59,7 @@ namespace Enemies
         public void SetTarget(Agent target)
         {
             Target = new AgentTarget { m_agent = target };
-            Console.WriteLine($"[Game] enemy {m_enemyAgent.name} targets {target.name}");
+            Console.WriteLine($"[Game] enemy {m_enemyAgent.name} targets {(target is PlayerAgent p ? p.PlayerName : target.name)}");
             if (m_enemyAgent.Locomotion.m_currentState.m_stateEnum != ES_StateEnum.ScoutScream) m_enemyAgent.Navigation.UpdateTracking();
         }
     }
@@ -84,11 +84,12 @@ namespace Enemies
         public EnemyAI AI { get; } = new();
         public EnemyCourseNavigation Navigation { get; } = new();
 
-        /// <summary>Host: an awake striker, or a scout in its scream state, at a position.</summary>
+        /// <summary>Host: an awake striker, or a scout in its scream state, at a position (it goes with the level).</summary>
         public static EnemyAgent Spawn(string type, Vector3 position)
         {
             var scout = type.Equals("scout", StringComparison.OrdinalIgnoreCase);
             var go = new GameObject($"{(scout ? "Scout" : "Striker")}_{SerialGenerator.GetUniqueSerialNo()}");
+            if (LevelGeneration.Builder.CurrentFloor.gameObject) go.transform.SetParent(LevelGeneration.Builder.CurrentFloor.gameObject.transform);
             var enemy = go.AddComponent<EnemyAgent>();
             enemy.Position = position;
             enemy.CourseNode = LevelGeneration.Builder.CurrentFloor.NodeAt(position)!;

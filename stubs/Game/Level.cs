@@ -221,10 +221,11 @@ namespace LevelGeneration
             return floor;
         }
 
-        /// <summary>Host: the level is unloaded (its objects go at the end of the frame).</summary>
+        /// <summary>Host: the level is unloaded (its objects go at the end of the frame, carried big pickups with it).</summary>
         public static void Clear()
         {
             BuildDone = false;
+            PlayerBackpackManager.ClearCarriedItems();
             if (CurrentFloor.gameObject) UnityEngine.Object.Destroy(CurrentFloor.gameObject);
             CurrentFloor = new LG_Floor();
         }

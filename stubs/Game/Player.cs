@@ -398,7 +398,7 @@ namespace Player
         public static bool TryGetItem(SNet_Player player, InventorySlot slot, out BackpackItem item) => GetBackpack(player).m_items.TryGetValue(slot, out item!);
 
         /// <summary>The same lookup for callers that pass the item by ref (an out parameter as the interop sees it).</summary>
-        public static bool TryGetItem<T>(SNet_Player player, InventorySlot slot, ref T item) where T : BackpackItem
+        public static bool TryGetItem<T>(SNet_Player player, InventorySlot slot, ref T item) where T : BackpackItem?
         {
             if (!GetBackpack(player).m_items.TryGetValue(slot, out var found) || found is not T t) return false;
             item = t;
@@ -462,6 +462,12 @@ namespace Player
             if (agent.IsLocallyOwned) Gear.GearManager.Current.m_lastEquippedGearPerSlot[(int)slot] = gear;
             Console.WriteLine($"[Game] {agent.PlayerName} carries '{gear.PublicGearName}' in {slot}");
             backpack.FinishLoading(item);
+        }
+
+        /// <summary>Big pickups belong to their level: every carry slot is emptied when it goes.</summary>
+        internal static void ClearCarriedItems()
+        {
+            foreach (var backpack in s_backpacks.Values) backpack.m_items.Remove(InventorySlot.InLevelCarry);
         }
 
         /// <summary>A player picks up a big item: it goes into the carry slot and is wielded.</summary>
