@@ -1,6 +1,7 @@
 // Stand-in for the game's chained puzzles (bio scans): an instance is created from its
-// ChainedPuzzleDataBlock at a position, activated by an interaction, and solved when the host
-// says the players finished the scan; then OnPuzzleSolved runs.
+// ChainedPuzzleDataBlock at a position, activated by an interaction (again after a solve, for a
+// new scan), and solved when the host says the players finished the scan; then OnPuzzleSolved
+// runs.
 using GameData;
 using LevelGeneration;
 using UnityEngine;
@@ -19,15 +20,15 @@ namespace ChainedPuzzles
 
         public void AttemptInteract(eChainedPuzzleInteraction interaction)
         {
-            if (IsSolved) return;
             IsActive = interaction == eChainedPuzzleInteraction.Activate;
+            if (IsActive) IsSolved = false;
             Console.WriteLine($"[Game] chained puzzle '{name}' {(IsActive ? "activated" : "deactivated")}{(IsActive && Data.TriggerAlarmOnActivate ? $" (alarm {Data.PublicAlarmName})" : "")}");
         }
 
         /// <summary>Host: the players finish the active scan.</summary>
         public bool Solve()
         {
-            if (!IsActive || IsSolved) return false;
+            if (!IsActive) return false;
             IsActive = false;
             IsSolved = true;
             Console.WriteLine($"[Game] chained puzzle '{name}' solved");

@@ -85,7 +85,7 @@ namespace StandIn
                     case "move": Move(Agent(a[0]), new Vector3(F(a[1]), F(a[2]), F(a[3]))); break;
                     case "walk": Agent(a[0]).Locomotion.MoveInput = new Vector3(F(a[1]), 0, F(a[2])); Agent(a[0]).Locomotion.RunInput = a.Length > 3 && a[3] == "run"; break;
                     case "down": case "kill": Agent(a[0]).Damage.OnIncomingDamage(Agent(a[0]).Damage.Health, Agent(a[0]).Damage.Health); break;
-                    case "revive": Agent(a[0]).Damage.ReceiveRevive(); break;
+                    case "revive": if (Agent(a[0]).Alive) throw new InvalidOperationException($"player {a[0]} is not down"); Agent(a[0]).Damage.ReceiveRevive(); break;
                     case "wield": Agent(a[0]).Sync.WantsToWieldSlot(Enum.Parse<InventorySlot>(a[1], true)); break;
                     case "gear": Gear(Agent(a[0]), uint.Parse(a[1])); break;
                     case "pack": ResourcePackFirstPerson.Use(Agent(a[0]), Enum.Parse<eResourceContainerSpawnType>(a[1], true), Agent(a.Length > 2 ? a[2] : a[0])); break;
