@@ -3,6 +3,12 @@
 var root = args.Length > 0 ? args[0] : "example/game";
 StandIn.Host.Start(root,
     typeof(GTFO.API.APIPlugin),
+    typeof(FloLib.EntryPoint),
     typeof(ExtraObjectiveSetup.EntryPoint),
-    typeof(SupplyCrate.Plugin));
+    typeof(ScanPositionOverride.EntryPoint),
+    typeof(MTFO.Extension.PartialBlocks.EntryPoint),
+    typeof(CoordinateTriggerEvents.EntryPoint),
+    typeof(AWO.EntryPoint),
+    typeof(SupplyCrate.Plugin),
+    typeof(AldeTor.Plugin));
 while (Console.ReadLine() is { } line) StandIn.Host.Run(line);

@@ -14,7 +14,20 @@ public static class Game
     private static readonly object s_lock = new();
     private static bool s_started;
 
-    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../example/game"));
+    /// <summary>A fresh copy of the example's game folder, so that what the plug-ins write stays out of it.</summary>
+    public static readonly string Root = CopyOf(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../example/game")));
+
+    private static string CopyOf(string source)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(root, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(file, to);
+        }
+        return root;
+    }
 
     public static void EnsureStarted()
     {
@@ -24,8 +37,14 @@ public static class Game
             s_started = true;
             Capture(() => StandIn.Host.Start(Root,
                 typeof(GTFO.API.APIPlugin),
+                typeof(FloLib.EntryPoint),
                 typeof(ExtraObjectiveSetup.EntryPoint),
-                typeof(SupplyCrate.Plugin)));
+                typeof(ScanPositionOverride.EntryPoint),
+                typeof(MTFO.Extension.PartialBlocks.EntryPoint),
+                typeof(CoordinateTriggerEvents.EntryPoint),
+                typeof(AWO.EntryPoint),
+                typeof(SupplyCrate.Plugin),
+                typeof(AldeTor.Plugin)));
         }
     }
 

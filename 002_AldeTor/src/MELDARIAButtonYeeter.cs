@@ -4,6 +4,7 @@ using BepInEx.Unity.IL2CPP.Utils;
 using BepInEx.Unity.IL2CPP.Utils.Collections;
 using CellMenu;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace AldeTor
 {

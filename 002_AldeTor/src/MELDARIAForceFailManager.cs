@@ -20,7 +20,7 @@ namespace AldeTor
         private string? _gameExpeditionFailedText;
 
         // The game's expedition-failed text: the only place that touches it.
-        private static string ExpeditionFailedText { get => WardenObjectiveManager.ExpeditionFailedText; set => WardenObjectiveManager.ExpeditionFailedText = value; }
+        private static string ExpeditionFailedText { get => MainMenuGuiLayer.Current.PageExpeditionFail.m_missionFailed_text.text; set => MainMenuGuiLayer.Current.PageExpeditionFail.m_missionFailed_text.SetText(value); }
 
         private MELDARIAForceFailManager()
         {

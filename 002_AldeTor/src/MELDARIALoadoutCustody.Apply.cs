@@ -18,5 +18,22 @@ namespace AldeTor
                 MELDARIARuntime.Log?.LogMessage($"Loadout custody took {slot}.");
             }
         }
+
+        /// <summary>
+        /// Finds the returned slot whose saved gear the item carries, while that slot's gear sync is
+        /// still pending.
+        /// </summary>
+        private static bool TryGetPendingGear(BackpackItem item, out InventorySlot slot, out byte bit)
+        {
+            for (int i = 0; _ready && _hasLocal && item?.GearIDRange != null && i < GearSlots.Length; i++)
+            {
+                slot = GearSlots[i];
+                bit = (byte)(1 << i);
+                if ((_pendingGearSync & bit) != 0 && new Gear.GearIDRange(GetGear(_local, i)).GetChecksum() == item.GearIDRange.GetChecksum()) return true;
+            }
+            slot = InventorySlot.None;
+            bit = 0;
+            return false;
+        }
     }
 }

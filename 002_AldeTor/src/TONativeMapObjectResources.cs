@@ -4,7 +4,7 @@ namespace AldeTor;
 
 /// <summary>
 /// Loads the game's asset shards that native map objects are copied from. SourceShard names an
-/// AssetBundleName; its shards load over a few frames, and onChanged runs once they have loaded.
+/// asset shard; it loads over a few frames, and onChanged runs once they have loaded.
 /// </summary>
 internal sealed class TONativeMapObjectResources : IDisposable
 {
@@ -36,16 +36,13 @@ internal sealed class TONativeMapObjectResources : IDisposable
             error = state ?? string.Empty;
             return state == null;
         }
-        if (!Enum.TryParse(shard, true, out AssetBundleName bundle))
-        {
-            error = "unknown-shard: " + shard;
-            return false;
-        }
-
         _shards[shard] = error = Loading;
         try
         {
-            AssetShardManager.LoadAllShardsForBundleAsync(bundle, (Action)(() => Loaded(shard)));
+            if (!AssetShardManager.LoadShardAsync(shard, () => Loaded(shard)))
+                _shards[shard] = "unknown-shard: " + shard;
+            error = _shards[shard] ?? string.Empty;
+            return _shards[shard] == null;
         }
         catch (Exception exception)
         {

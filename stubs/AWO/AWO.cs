@@ -5,8 +5,7 @@
 //   20002 AWO_SetPocketItem: puts the pocket item of index Count into PocketItemsMap, tagged with
 //         WorldEventObjectFilter (the name of the player who carries it).
 // The countdown's time left is computed each frame from its start time, TimerMods.SpeedModifier and
-// TimerMods.TimeModifier. The game's HUD timer has no stand-in yet, so the timer text ("mm:ss")
-// lives here (Coroutines.TimerText) and is printed whenever it changes, once per whole second.
+// TimerMods.TimeModifier, and written as "mm:ss" to the objective timer on the player HUD.
 using System.Collections;
 using BepInEx;
 using BepInEx.Logging;
@@ -64,9 +63,6 @@ namespace AWO
             /// <summary>The real time from which the countdown's elapsed time counts.</summary>
             public static float CountdownStarted { get; set; }
 
-            /// <summary>The objective timer text, "mm:ss" (empty when no countdown runs).</summary>
-            public static string TimerText { get; private set; } = "";
-
             /// <summary>Seconds left: those left at CountdownStarted less the elapsed time since, at the speed.</summary>
             private static float Remaining => s_left - (Time.realtimeSinceStartup - CountdownStarted - TimerMods.TimeModifier) * TimerMods.SpeedModifier;
 
@@ -84,6 +80,8 @@ namespace AWO
                 s_left = duration;
                 CountdownStarted = Time.realtimeSinceStartup;
                 s_running = true;
+                GuiManager.PlayerLayer.m_objectiveTimer.SetTimerActive(true, true);
+                GuiManager.PlayerLayer.m_objectiveTimer.SetTimerTextEnabled(true);
                 L.LogInfo($"countdown of {duration:0.##} s started");
                 CoroutineDispatcher.StartCoroutine(Countdown(++s_generation));
             }
@@ -92,7 +90,6 @@ namespace AWO
             {
                 s_running = false;
                 s_generation++;
-                TimerText = "";
             }
 
             private static IEnumerator Countdown(int generation)
@@ -103,7 +100,7 @@ namespace AWO
                     // Rounded to the millisecond first, so float noise never shows one second more.
                     int seconds = (int)Math.Ceiling(Math.Round(left, 3));
                     string text = $"{seconds / 60:00}:{seconds % 60:00}";
-                    if (text != TimerText) L.LogInfo($"objective timer {TimerText = text}");
+                    GuiManager.PlayerLayer.m_objectiveTimer.SetTimerText(text);
                     if (left <= 0f)
                     {
                         s_running = false;

@@ -37,12 +37,18 @@ namespace GTFO.API
         public static event Action? OnExpeditionStarted;
         public static event Action? OnCheckpointReached;
         public static event Action? OnCheckpointReloaded;
+        public static event Action<eGameStateName, eGameStateName>? OnGameStateChanged;
+
+        static EventAPI()
+        {
+            GameStateManager.OnGameStateChanged += (from, to) => OnGameStateChanged?.Invoke(from, to);
+            CheckpointManager.OnCheckpointStored += () => OnCheckpointReached?.Invoke();
+            CheckpointManager.OnCheckpointReloaded += () => OnCheckpointReloaded?.Invoke();
+        }
 
         public static void RaiseManagersSetup() => OnManagersSetup?.Invoke();
         public static void RaiseAssetsLoaded() => OnAssetsLoaded?.Invoke();
         public static void RaiseExpeditionStarted() => OnExpeditionStarted?.Invoke();
-        public static void RaiseCheckpointReached() => OnCheckpointReached?.Invoke();
-        public static void RaiseCheckpointReloaded() => OnCheckpointReloaded?.Invoke();
     }
 
     public sealed class ApiStatusInfo
@@ -166,6 +172,7 @@ namespace GTFO.API.Utilities
         public event LiveEditEventHandler? FileChanged;
         public event LiveEditEventHandler? FileCreated;
         public event LiveEditEventHandler? FileDeleted;
+        public event LiveEditEventHandler? FileRenamed;
 
         internal LiveEditListener(string path, string filter, bool includeSubDirectories)
         {
@@ -174,6 +181,7 @@ namespace GTFO.API.Utilities
             m_watcher.Changed += (_, e) => LiveEdit.Post(() => FileChanged?.Invoke(new LiveEditEventArgs { FullPath = e.FullPath, FileName = e.Name ?? "", Type = LiveEditEventType.Changed }));
             m_watcher.Created += (_, e) => LiveEdit.Post(() => { FileCreated?.Invoke(new LiveEditEventArgs { FullPath = e.FullPath, FileName = e.Name ?? "", Type = LiveEditEventType.Created }); FileChanged?.Invoke(new LiveEditEventArgs { FullPath = e.FullPath, FileName = e.Name ?? "", Type = LiveEditEventType.Changed }); });
             m_watcher.Deleted += (_, e) => LiveEdit.Post(() => FileDeleted?.Invoke(new LiveEditEventArgs { FullPath = e.FullPath, FileName = e.Name ?? "", Type = LiveEditEventType.Deleted }));
+            m_watcher.Renamed += (_, e) => LiveEdit.Post(() => FileRenamed?.Invoke(new LiveEditEventArgs { FullPath = e.FullPath, FileName = e.Name ?? "", Type = LiveEditEventType.Renamed }));
             m_watcher.EnableRaisingEvents = true;
         }
 

@@ -43,6 +43,7 @@ namespace StandIn
             ("checkpoint reach|reload", "checkpoints"),
             ("lobby | watermark | focus <eFocusState>", "show the loadout bars; update the watermark; set the focus"),
             ("scroll <delta>", "one frame of mouse wheel"),
+            ("key <KeyCode>", "press a key (down for one frame)"),
             ("frames <seconds> [dt]", "advance time"),
             ("master | client <masterSlot>", "this peer's network role"),
             ("inject <event> <senderSlot> <json>", "a network message from another peer"),
@@ -107,6 +108,7 @@ namespace StandIn
                     case "watermark": GuiManager.WatermarkLayer.UpdateWatermark(); break;
                     case "focus": FocusStateManager.ChangeState(Enum.Parse<eFocusState>(a[0], true)); break;
                     case "scroll": InputMapper.ScrollDelta = F(a[0]); Frames.Step(0.1f); InputMapper.ScrollDelta = 0f; break;
+                    case "key": Input.Press(Enum.Parse<KeyCode>(a[0], true)); break;
                     case "frames": Frames.Advance(F(a[0]), a.Length > 1 ? F(a[1]) : 0.1f); break;
                     case "master": SNet.SetMaster(true); break;
                     case "client": SNet.SetMaster(false, a.Length > 0 ? int.Parse(a[0]) : 1); break;

@@ -51,7 +51,7 @@ internal sealed class SuccessPageCustomizationManager : MELDARIAExpeditionDefini
     }
 }
 
-[HarmonyPatch(typeof(CM_PageExpeditionSuccess), nameof(CM_PageExpeditionSuccess.OnEnable))]
+[HarmonyPatch(typeof(CM_PageExpeditionSuccess), nameof(CM_PageExpeditionSuccess.SetPageData))]
 internal static class SuccessPageCustomizationPatch
 {
     /// <summary>
