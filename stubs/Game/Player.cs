@@ -254,6 +254,8 @@ namespace Player
         public static void Drop()
         {
             foreach (var agent in PlayerAgentsInLevel) agent.SetupInventory();
+            // Every player drops in up, at full health, standing.
+            foreach (var agent in PlayerAgentsInLevel) { agent.Alive = true; agent.Health = agent.HealthMax; agent.Locomotion.Setup(agent); }
             var local = GetLocalPlayerAgent();
             if (local == null) return;
             PlayerBackpackManager.RegisterLocalPlayer(local);

@@ -27,6 +27,7 @@ namespace Player
             m_states[PLOC_State.Stand] = new PLOC_Stand { m_owner = owner };
             m_states[PLOC_State.Downed] = new PLOC_Downed { m_owner = owner };
             m_currentState = m_states[PLOC_State.Stand];
+            m_currentStateEnum = PLOC_State.Stand;
         }
 
         public void ChangeState(PLOC_State state)
