@@ -78,6 +78,13 @@ namespace FloLib.Networks.Replications
                 ?? throw new KeyNotFoundException($"no FloLib replicator {id}");
             r.Receive(json);
         }
+
+        /// <summary>Host: as above, for the newest replicator of the state type with that name.</summary>
+        public static void InjectState(string stateName, string json)
+        {
+            var id = s_all.Where(h => h.m_stateName == stateName).SelectMany(h => h.Replicators.Keys).DefaultIfEmpty(0u).Max();
+            InjectState(id, json);
+        }
     }
 
     public sealed class StateReplicator<S> : IReplicator where S : struct

@@ -45,7 +45,7 @@ public class InteractionGuiLayer
     public bool MessageVisible
     {
         get => m_messageVisible;
-        set { if (m_messageVisible != value) Console.WriteLine($"[GUI] message {(value ? $"shown: {m_message}" : "hidden")}"); m_messageVisible = value; }
+        set { if (m_messageVisible != value) Console.WriteLine($"[GUI] message {(value ? $"shown: {m_message.Replace("\n", " | ")}" : "hidden")}"); m_messageVisible = value; }
     }
 
     public bool MessageTimerVisible

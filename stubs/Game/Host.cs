@@ -47,6 +47,7 @@ namespace StandIn
             ("frames <seconds> [dt]", "advance time"),
             ("master | client <masterSlot>", "this peer's network role"),
             ("inject <event> <senderSlot> <json>", "a network message from another peer"),
+            ("state <replicatorId|StateType> <json>", "a FloLib replicator state from another peer"),
         };
 
         /// <summary>Points the loader at the game folder, loads data blocks, plug-ins and asset bundles.</summary>
@@ -113,6 +114,7 @@ namespace StandIn
                     case "master": SNet.SetMaster(true); break;
                     case "client": SNet.SetMaster(false, a.Length > 0 ? int.Parse(a[0]) : 1); break;
                     case "inject": Inject(rest); break;
+                    case "state": if (uint.TryParse(a[0], out var rid)) FloLib.Networks.Replications.ReplicatorHandshake.InjectState(rid, rest.Split(' ', 2)[1]); else FloLib.Networks.Replications.ReplicatorHandshake.InjectState(a[0], rest.Split(' ', 2)[1]); break;
                     default: Console.WriteLine($"unknown command '{parts[0]}' (help lists them)"); break;
                 }
             }
