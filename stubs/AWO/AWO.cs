@@ -5,7 +5,8 @@
 //   20002 AWO_SetPocketItem: puts the pocket item of index Count into PocketItemsMap, tagged with
 //         WorldEventObjectFilter (the name of the player who carries it).
 // The countdown's time left is computed each frame from its start time, TimerMods.SpeedModifier and
-// TimerMods.TimeModifier, and written as "mm:ss" to the objective timer on the player HUD.
+// TimerMods.TimeModifier, and written as "mm:ss" to the objective timer on the player HUD; setting
+// Coroutines.CountdownStarted from outside ends the running countdown.
 using System.Collections;
 using BepInEx;
 using BepInEx.Logging;
@@ -60,8 +61,17 @@ namespace AWO
             private static bool s_running;
             private static int s_generation;
 
-            /// <summary>The real time from which the countdown's elapsed time counts.</summary>
-            public static float CountdownStarted { get; set; }
+            private static float s_started;
+
+            /// <summary>
+            /// The real time from which the countdown's elapsed time counts. A running countdown
+            /// belongs to its start time: set from outside, it ends (the timer text stays as it was).
+            /// </summary>
+            public static float CountdownStarted
+            {
+                get => s_started;
+                set { s_started = value; StopCountdown(); }
+            }
 
             /// <summary>Seconds left: those left at CountdownStarted less the elapsed time since, at the speed.</summary>
             private static float Remaining => s_left - (Time.realtimeSinceStartup - CountdownStarted - TimerMods.TimeModifier) * TimerMods.SpeedModifier;
@@ -71,14 +81,14 @@ namespace AWO
             {
                 if (!s_running || newSpeed == TimerMods.SpeedModifier) return;
                 s_left = Remaining - TimerMods.TimeModifier * newSpeed;
-                CountdownStarted = Time.realtimeSinceStartup;
+                s_started = Time.realtimeSinceStartup;
             }
 
             internal static void StartCountdown(float duration)
             {
                 TimerMods.Reset();
                 s_left = duration;
-                CountdownStarted = Time.realtimeSinceStartup;
+                s_started = Time.realtimeSinceStartup;
                 s_running = true;
                 GuiManager.PlayerLayer.m_objectiveTimer.SetTimerActive(true, true);
                 GuiManager.PlayerLayer.m_objectiveTimer.SetTimerTextEnabled(true);
@@ -88,6 +98,7 @@ namespace AWO
 
             internal static void StopCountdown()
             {
+                if (s_running) L.LogInfo("countdown stopped");
                 s_running = false;
                 s_generation++;
             }

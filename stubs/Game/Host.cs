@@ -121,6 +121,7 @@ namespace StandIn
                 Console.WriteLine($"error: {e.Message}");
             }
             Frames.EndOfFrame();
+            UnityEngine.Time.frameCount++; // the next command comes in a frame of its own
         }
 
         private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
