@@ -270,7 +270,7 @@ public class Interact_Timed : Interact_Base
             StandIn.Frames.Step(dt);
             held += dt;
         } while (held < InteractDuration - 1e-4f);
-        Console.WriteLine($"[Game] {agent.PlayerName} used '{name}'");
+        Console.WriteLine($"[Game] {agent.PlayerName} used '{name}' ({held:0.#} s)");
         OnInteractionTriggered?.Invoke(agent);
         return true;
     }

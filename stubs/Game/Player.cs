@@ -55,7 +55,8 @@ namespace Player
 
     /// <summary>
     /// The local player's inventory input: each frame CheckInput reads the slot keys, the scroll
-    /// wheel, reload and the flashlight through the InputMapper.
+    /// wheel, reload and the flashlight through the InputMapper. While the carry slot holds a big
+    /// item (by the game's check), only the flashlight works.
     /// </summary>
     public class PlayerInventoryLocal : PlayerInventoryBase
     {
@@ -88,6 +89,7 @@ namespace Player
         public void CheckInput()
         {
             if (InputMapper.GetButtonDownKeyMouseGamepad(InputAction.Flashlight)) Owner.Sync.WantsToSetFlashlightEnabled(!WantsFlashlightEnabled);
+            if (PlayerBackpackManager.HasItem_Local(InventorySlot.InLevelCarry)) return; // a big item is held in both hands until dropped
             if (CheckWieldingKeys()) return;
             var scroll = InputMapper.GetAxisKeyMouse(InputAction.CycleWeapons);
             if (AllowScrollInput && m_wieldedItem is { WeaponSwitchAllowed: true } && scroll != 0f && Clock.Time > m_itemScrollTimer)
