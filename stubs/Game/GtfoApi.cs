@@ -215,6 +215,12 @@ namespace GTFO.API.Utilities
 
         internal static void Post(Action a) { lock (s_pending) s_pending.Add(a); }
 
+        /// <summary>Host: waits until a watcher has queued a change (at most timeoutMs), then a little longer for its repeats.</summary>
+        internal static void AwaitPending(int timeoutMs)
+        {
+            if (SpinWait.SpinUntil(() => { lock (s_pending) return s_pending.Count > 0; }, timeoutMs)) Thread.Sleep(50);
+        }
+
         /// <summary>Runs the file changes seen since the last frame (the watcher's thread only queues them).</summary>
         public static void Flush()
         {

@@ -26,6 +26,7 @@ namespace StandIn
             ("build <layoutId> [hold] | builddone", "build a level (hold: stop before build done)"),
             ("end success|fail | cleanup", "end the level; clean it up"),
             ("show <objectName>", "print an object's hierarchy (active state, sprite colours)"),
+            ("inspect <objectName>", "print objects of that name with their children: placement, components"),
             ("player <slot> [name] | players", "add a player (slot 0 is local); list the players"),
             ("move <slot> <x> <y> <z>", "put a player somewhere"),
             ("walk <slot> <x> <z> [run]", "a player's move input (0 0 stops)"),
@@ -45,6 +46,7 @@ namespace StandIn
             ("scroll <delta>", "one frame of mouse wheel"),
             ("key <KeyCode>", "press a key (down for one frame)"),
             ("frames <seconds> [dt]", "advance time"),
+            ("write <file> [text]", "a level designer saves a file under the game folder (no text: deletes it)"),
             ("master | client <masterSlot>", "this peer's network role"),
             ("inject <event> <senderSlot> <json>", "a network message from another peer"),
         };
@@ -80,6 +82,7 @@ namespace StandIn
                     case "builddone": BuildDone(); break;
                     case "end": End(a[0]); break;
                     case "show": foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == rest && g.transform.parent == null)) Show(go.transform, ""); break;
+                    case "inspect": foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == rest)) Inspect(go.transform, ""); break;
                     case "cleanup": Cleanup(); break;
                     case "player": PlayerManager.Spawn(int.Parse(a[0]), a.Length > 1 ? a[1] : $"Player{a[0]}", LocalOrigin()); break;
                     case "players": ListPlayers(); break;
@@ -110,6 +113,7 @@ namespace StandIn
                     case "scroll": InputMapper.ScrollDelta = F(a[0]); Frames.Step(0.1f); InputMapper.ScrollDelta = 0f; break;
                     case "key": Input.Press(Enum.Parse<KeyCode>(a[0], true)); break;
                     case "frames": Frames.Advance(F(a[0]), a.Length > 1 ? F(a[1]) : 0.1f); break;
+                    case "write": Write(a[0], rest.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)); break;
                     case "master": SNet.SetMaster(true); break;
                     case "client": SNet.SetMaster(false, a.Length > 0 ? int.Parse(a[0]) : 1); break;
                     case "inject": Inject(rest); break;
@@ -230,6 +234,25 @@ namespace StandIn
             var sprite = t.gameObject.GetComponent<SpriteRenderer>();
             Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")}{(sprite != null ? $" {sprite.color}" : "")}");
             foreach (Transform child in t) Show(child, indent + "  ");
+        }
+
+        /// <summary>World position, rotation (Euler degrees) and scale; components, "off" when disabled.</summary>
+        private static void Inspect(Transform t, string indent)
+        {
+            var comps = t.gameObject.GetComponents<Component>().Where(c => c is not Transform)
+                .Select(c => c.GetType().Name + (c is Behaviour { enabled: false } or Collider { enabled: false } ? " off" : "") + (c is Rigidbody { isKinematic: true } ? " kinematic" : ""));
+            Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")} at {t.position} rotation {t.eulerAngles} scale {t.lossyScale} [{string.Join(", ", comps)}]");
+            foreach (Transform child in t) Inspect(child, indent + "  ");
+        }
+
+        /// <summary>Writes (or deletes) a file, then waits a moment for a live edit watcher to see it; the next frame reports it.</summary>
+        private static void Write(string file, string? text)
+        {
+            var path = Path.Combine(Paths.GameRootPath, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            if (text == null) File.Delete(path); else File.WriteAllText(path, text);
+            GTFO.API.Utilities.LiveEdit.AwaitPending(1000);
+            Console.WriteLine($"[Game] {(text == null ? "deleted" : "wrote")} {file}");
         }
 
         private static void Move(PlayerAgent agent, Vector3 pos)
