@@ -215,10 +215,13 @@ namespace GTFO.API.Utilities
 
         internal static void Post(Action a) { lock (s_pending) s_pending.Add(a); }
 
-        /// <summary>Host: waits until a watcher has queued a change (at most timeoutMs), then a little longer for its repeats.</summary>
-        internal static void AwaitPending(int timeoutMs)
+        /// <summary>Host: changes a file, then waits until a watcher has queued that change (at most timeoutMs), and a little longer for its repeats.</summary>
+        internal static void AwaitChange(Action change, int timeoutMs)
         {
-            if (SpinWait.SpinUntil(() => { lock (s_pending) return s_pending.Count > 0; }, timeoutMs)) Thread.Sleep(50);
+            int before;
+            lock (s_pending) before = s_pending.Count;
+            change();
+            if (SpinWait.SpinUntil(() => { lock (s_pending) return s_pending.Count > before; }, timeoutMs)) Thread.Sleep(50);
         }
 
         /// <summary>Runs the file changes seen since the last frame (the watcher's thread only queues them).</summary>

@@ -250,8 +250,7 @@ namespace StandIn
         {
             var path = Path.Combine(Paths.GameRootPath, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            if (text == null) File.Delete(path); else File.WriteAllText(path, text);
-            GTFO.API.Utilities.LiveEdit.AwaitPending(1000);
+            GTFO.API.Utilities.LiveEdit.AwaitChange(() => { if (text == null) File.Delete(path); else File.WriteAllText(path, text); }, 1000);
             Console.WriteLine($"[Game] {(text == null ? "deleted" : "wrote")} {file}");
         }
 
