@@ -59,7 +59,25 @@ namespace GTFO.API
     public static class NetworkAPI
     {
         private static readonly Dictionary<string, (Type Type, Action<ulong, object> Handler)> s_events = new();
-        private static readonly JsonSerializerOptions s_json = new() { IncludeFields = true };
+        private static readonly JsonSerializerOptions s_json = new()
+        {
+            IncludeFields = true,
+            TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver { Modifiers = { WithNonPublicStructFields } },
+        };
+
+        /// <summary>A struct payload goes over the wire as its memory, so its non-public fields travel too.</summary>
+        private static void WithNonPublicStructFields(System.Text.Json.Serialization.Metadata.JsonTypeInfo info)
+        {
+            if (info.Kind != System.Text.Json.Serialization.Metadata.JsonTypeInfoKind.Object || !info.Type.IsValueType) return;
+            foreach (var f in info.Type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+            {
+                if (f.Name.StartsWith('<')) continue;
+                var p = info.CreateJsonPropertyInfo(f.FieldType, f.Name);
+                p.Get = f.GetValue;
+                p.Set = f.SetValue;
+                info.Properties.Add(p);
+            }
+        }
 
         public static ApiStatusInfo Status { get; } = new();
 
