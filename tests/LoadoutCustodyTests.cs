@@ -33,6 +33,14 @@ public class LoadoutCustodyTests
         return path;
     }
 
+    /// <summary>Deletes a definition; the file changes seen meanwhile are handled now, while the level runs.</summary>
+    private static void Remove(string path)
+    {
+        File.Delete(path);
+        Thread.Sleep(100);
+        Game.Run("frames 0.1");
+    }
+
     [Fact]
     public void A10_Expedition_start_takes_every_slot_not_kept_and_the_master_keeps_the_snapshot()
     {
@@ -161,7 +169,7 @@ public class LoadoutCustodyTests
             Assert.DoesNotContain("took", log);
             Assert.Contains("GearClass=Biotracker V2", Items());
         }
-        finally { File.Delete(typo); }
+        finally { Remove(typo); }
     }
 
     [Fact]
@@ -173,6 +181,6 @@ public class LoadoutCustodyTests
             var log = Fresh(layout: 701);
             Assert.Equal(new[] { "GearStandard", "GearMelee" }, Regex.Matches(log, @"custody took (\w+)\.").Select(m => m.Groups[1].Value));
         }
-        finally { File.Delete(file); }
+        finally { Remove(file); }
     }
 }
