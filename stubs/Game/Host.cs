@@ -228,7 +228,7 @@ namespace StandIn
         private static void Show(Transform t, string indent)
         {
             var sprite = t.gameObject.GetComponent<SpriteRenderer>();
-            Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")}{(sprite != null ? $" {sprite.color}" : "")}");
+            Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")}{(sprite != null ? $" {sprite.color}" : "")} at {t.position}");
             foreach (Transform child in t) Show(child, indent + "  ");
         }
 
