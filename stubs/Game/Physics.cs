@@ -1,7 +1,8 @@
 // Stand-in for the engine's physics: colliders and rigidbodies as data, and trigger messages. Each
 // frame every enabled trigger collider on an active object is tested against every enabled
 // non-trigger collider (a body, e.g. a player's capsule): a body is inside when its
-// transform.position lies in the trigger's world-space shape. No forces are simulated.
+// transform.position lies in the trigger's world-space shape (a capsule trigger and a capsule body
+// touch when the capsules overlap). No forces are simulated.
 namespace UnityEngine
 {
     public class Collider : Component
@@ -17,6 +18,9 @@ namespace UnityEngine
 
         /// <summary>Stand-in: whether a world point lies in the collider's shape (a box of the object's scale).</summary>
         public virtual bool ContainsPoint(Vector3 worldPoint) => bounds.Contains(worldPoint);
+
+        /// <summary>Stand-in: whether a body collider is inside this trigger (its position lies in the shape).</summary>
+        internal virtual bool Touches(Collider body) => ContainsPoint(body.transform.position);
 
         /// <summary>The axis-aligned box around a local box (centre, half extents) under the transform.</summary>
         internal Bounds WorldBounds(Vector3 localCenter, Vector3 localExtents)
@@ -62,6 +66,42 @@ namespace UnityEngine
             p[direction] = p[direction] - Mathf.Clamp(p[direction], -half, half);
             return p.sqrMagnitude <= radius * radius;
         }
+
+        /// <summary>A capsule body (a player) touches when the two capsules' axis segments come within the sum of their radii.</summary>
+        internal override bool Touches(Collider body)
+        {
+            if (body is not CapsuleCollider other) return base.Touches(body);
+            var (p1, q1) = Segment();
+            var (p2, q2) = other.Segment();
+            return SegmentDistance(p1, q1, p2, q2) <= radius + other.radius;
+        }
+
+        /// <summary>The world-space segment between the two cap centres.</summary>
+        private (Vector3, Vector3) Segment()
+        {
+            var axis = Vector3.zero;
+            axis[direction] = MathF.Max(height * 0.5f - radius, 0f);
+            return (transform.TransformPoint(center - axis), transform.TransformPoint(center + axis));
+        }
+
+        /// <summary>The least distance between two segments (closest points, clamped to both).</summary>
+        private static float SegmentDistance(Vector3 p1, Vector3 q1, Vector3 p2, Vector3 q2)
+        {
+            Vector3 d1 = q1 - p1, d2 = q2 - p2, r = p1 - p2;
+            float a = Vector3.Dot(d1, d1), b = Vector3.Dot(d1, d2), c = Vector3.Dot(d1, r), e = Vector3.Dot(d2, d2), f = Vector3.Dot(d2, r);
+            float s = 0f, t = 0f;
+            if (a < 1e-8f) t = e < 1e-8f ? 0f : Mathf.Clamp01(f / e);
+            else if (e < 1e-8f) s = Mathf.Clamp01(-c / a);
+            else
+            {
+                float denom = a * e - b * b;
+                s = denom > 1e-8f ? Mathf.Clamp01((b * f - c * e) / denom) : 0f;
+                t = (b * s + f) / e;
+                if (t < 0f) { t = 0f; s = Mathf.Clamp01(-c / a); }
+                else if (t > 1f) { t = 1f; s = Mathf.Clamp01((b - c) / a); }
+            }
+            return (p1 + d1 * s - (p2 + d2 * t)).magnitude;
+        }
     }
 
     public class MeshCollider : Collider
@@ -93,7 +133,7 @@ namespace StandIn
             var now = new HashSet<(UnityEngine.Collider, UnityEngine.Collider)>();
             foreach (var trigger in colliders.Where(c => c.isTrigger))
                 foreach (var body in bodies)
-                    if (body.gameObject != trigger.gameObject && trigger.ContainsPoint(body.transform.position))
+                    if (body.gameObject != trigger.gameObject && trigger.Touches(body))
                     {
                         now.Add((trigger, body));
                         Send(trigger, s_inside.Contains((trigger, body)) ? "OnTriggerStay" : "OnTriggerEnter", body);

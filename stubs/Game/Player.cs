@@ -220,7 +220,7 @@ namespace Player
 
         /// <summary>
         /// Host: the player of that slot, created on first use (slot 0 is the local one), with a
-        /// solid capsule collider so that trigger colliders detect it.
+        /// solid capsule collider standing on its position so that trigger colliders detect it.
         /// </summary>
         public static PlayerAgent Spawn(int slot, string name, Vector3 position)
         {
@@ -237,6 +237,7 @@ namespace Player
             capsule.isTrigger = false;
             capsule.radius = 0.4f;
             capsule.height = 1.8f;
+            capsule.center = new Vector3(0f, 0.9f, 0f);
             agent.Damage = agent.IsLocallyOwned ? new Dam_PlayerDamageLocal() : new Dam_PlayerDamageBase();
             agent.Damage.Owner = agent;
             agent.Damage.Health = agent.Damage.HealthMax = agent.PlayerData.health;
