@@ -46,7 +46,7 @@ namespace StandIn
             ("key <KeyCode>", "press a key (down for one frame)"),
             ("frames <seconds> [dt]", "advance time"),
             ("master | client <masterSlot>", "this peer's network role"),
-            ("inject <event> <senderSlot> <json>", "a network message from another peer"),
+            ("inject <event> <senderSlot> <json>", "a network message from another peer (event FloLib#<id>: a replicator's state)"),
         };
 
         /// <summary>Points the loader at the game folder, loads data blocks, plug-ins and asset bundles.</summary>
@@ -228,7 +228,7 @@ namespace StandIn
         private static void Show(Transform t, string indent)
         {
             var sprite = t.gameObject.GetComponent<SpriteRenderer>();
-            Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")}{(sprite != null ? $" {sprite.color}" : "")}");
+            Console.WriteLine($"  {indent}{t.name} {(t.gameObject.activeSelf ? "active" : "inactive")}{(sprite != null ? $" {sprite.color}{(sprite.enabled ? "" : " hidden")}" : "")}");
             foreach (Transform child in t) Show(child, indent + "  ");
         }
 
@@ -282,6 +282,7 @@ namespace StandIn
         {
             var parts = rest.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             var sender = SNet.AddPlayer(int.Parse(parts[1]), $"Player{parts[1]}", false);
+            if (parts[0].StartsWith("FloLib#", StringComparison.OrdinalIgnoreCase)) { FloLib.Networks.Replications.ReplicatorHandshake.InjectState(uint.Parse(parts[0][7..]), parts[2]); return; }
             NetworkAPI.Inject(parts[0], sender.Lookup, parts[2]);
         }
     }
