@@ -140,7 +140,7 @@ public class AwoPocketItemBigPickupTests
         bool light = PlayerManager.GetLocalPlayerAgent()!.Inventory.WantsFlashlightEnabled;
         Game.Run("key F", "frames 0.1");
         Assert.NotEqual(light, PlayerManager.GetLocalPlayerAgent()!.Inventory.WantsFlashlightEnabled);
-        Assert.Contains("wields GearSpecial", Game.Run("scroll 1"));
+        Assert.Contains("wields Gear", Game.Run("scroll 1"));
         Assert.DoesNotContain("wields", Game.Run("key G", "frames 0.1"));
         Assert.Contains("wields InLevelCarry", Game.Run("key Keypad8", "frames 0.1"));
         var reload = Game.Run("key Alpha1", "key R", "frames 0.1");

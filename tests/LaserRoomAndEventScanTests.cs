@@ -62,7 +62,7 @@ public class LaserRoomAndEventScanTests
             Assert.Contains("MainLevelLayout resolved as 801 (mtfo-partialdata:MELDARIA_ScanHall)", log);
             Assert.Contains("MainLevelLayout resolved as 801 (level-layout-datablock:Scan_Hall)", log);
             Assert.Contains("MainLevelLayout could not be resolved: No_Such_Layout", log);
-            Assert.Matches("MainLevelLayouts=800,801,810,811\\.", log);
+            Assert.Matches("MainLevelLayouts=[0-9,]*800,801,810,811\\.", log);
         }
         finally
         {

@@ -261,6 +261,16 @@ namespace Player
             foreach (var agent in PlayerAgentsInLevel) { agent.Alive = true; agent.Health = agent.HealthMax; agent.Locomotion.Setup(agent); }
             var local = GetLocalPlayerAgent();
             if (local == null) return;
+            // The local player drops in with the gear chosen in the lobby, whatever the last level took.
+            var backpack = PlayerBackpackManager.GetBackpack(local.Owner);
+            var loadout = Gear.GearManager.Current.m_lastEquippedGearPerSlot;
+            for (int s = 0; s < loadout.Length; s++)
+            {
+                if (loadout[s] is not { } gear || backpack.m_items.GetValueOrDefault((InventorySlot)s)?.GearIDRange?.GetChecksum() == gear.GetChecksum()) continue;
+                var item = backpack.NewGearItem((InventorySlot)s, gear);
+                backpack.AddBackpackItem(item);
+                backpack.FinishLoading(item);
+            }
             PlayerBackpackManager.RegisterLocalPlayer(local);
             PlayerBackpackManager.WieldFirstLocalGear();
         }
