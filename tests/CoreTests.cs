@@ -24,15 +24,6 @@ public class CoreTests
 
     private static string Name(int slot) => PlayerManager.PlayerAgentsInLevel.First(p => p.PlayerSlotIndex == slot).PlayerName;
 
-    private static string Captured(Action a)
-    {
-        var old = Console.Out;
-        var sw = new StringWriter();
-        Console.SetOut(sw);
-        try { a(); }
-        finally { Console.SetOut(old); }
-        return sw.ToString();
-    }
 
     [Fact]
     public void A1_Load_registers_all_27_events_and_applies_every_patch_class()
@@ -226,9 +217,9 @@ public class CoreTests
     [Fact]
     public void Event_log_takes_MELDARIA_registrations_and_debug_lines_and_leaves_the_rest_to_EOS()
     {
-        var refused = Captured(() => EOSWardenEventManager.Current.AddEventDefinition("Other", 2010, _ => { }));
+        var refused = Game.Capture(() => EOSWardenEventManager.Current.AddEventDefinition("Other", 2010, _ => { }));
         Assert.Contains("MELDARIA event registration refused: Type=2010 Name=ToggleLaserRoom (definition from another plug-in).", refused);
-        Assert.DoesNotContain("MELDARIA", Captured(() => EOSWardenEventManager.Current.AddEventDefinition("Tests.Other", 39999, _ => { })));
+        Assert.DoesNotContain("MELDARIA", Game.Capture(() => EOSWardenEventManager.Current.AddEventDefinition("Tests.Other", 39999, _ => { })));
 
         var log = Fresh300("""event {"Type": 2010, "Count": 1}""", """event {"Type": 39999}""");
         Assert.Contains("[Debug  :   AldeTor] [EOS] Executing event 'ToggleLaserRoom' (2010)", log);

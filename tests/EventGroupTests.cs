@@ -55,20 +55,11 @@ public class EventGroupTests : IDisposable
         Fresh("terminal 0 DEATH_ALL");
         var log = Game.Run("down 2");
         var hackett = PlayerManager.PlayerAgentsInLevel.First(p => p.PlayerSlotIndex == 2);
-        log += Captured(() => hackett.Locomotion.m_currentState.CommonEnter());
+        log += Game.Capture(() => hackett.Locomotion.m_currentState.CommonEnter());
         Assert.Equal(1, Count(log, "Lights_Off_Anyone_Down"));
         Assert.Equal(1, Count(Game.Run("revive 2", "down 2"), "Lights_Off_Anyone_Down"));
     }
 
-    private static string Captured(Action action)
-    {
-        var old = Console.Out;
-        var text = new StringWriter();
-        Console.SetOut(text);
-        try { action(); }
-        finally { Console.SetOut(old); }
-        return text.ToString();
-    }
 
     [Fact]
     public void A5_Players_come_from_the_trigger_scope_else_the_radius_else_every_living_player()

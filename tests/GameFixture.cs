@@ -35,16 +35,7 @@ public static class Game
         {
             if (s_started) return;
             s_started = true;
-            Capture(() => StandIn.Host.Start(Root,
-                typeof(GTFO.API.APIPlugin),
-                typeof(FloLib.EntryPoint),
-                typeof(ExtraObjectiveSetup.EntryPoint),
-                typeof(ScanPositionOverride.EntryPoint),
-                typeof(MTFO.Extension.PartialBlocks.EntryPoint),
-                typeof(CoordinateTriggerEvents.EntryPoint),
-                typeof(AWO.EntryPoint),
-                typeof(SupplyCrate.Plugin),
-                typeof(AldeTor.Plugin)));
+            Capture(() => StandIn.Host.Start(Root, Example.Plugins));
         }
     }
 
@@ -55,7 +46,8 @@ public static class Game
         return Capture(() => { foreach (var l in lines) StandIn.Host.Run(l); });
     }
 
-    private static string Capture(Action a)
+    /// <summary>Runs the action and returns what it printed.</summary>
+    public static string Capture(Action a)
     {
         var old = Console.Out;
         var sw = new StringWriter(new StringBuilder());

@@ -198,9 +198,10 @@ public class TimedTerminalSequenceTests
     [Fact]
     public void A7_Definitions_with_an_unknown_layout_or_a_missing_source_terminal_are_skipped()
     {
+        Game.EnsureStarted();
         var folder = Path.Combine(Game.Root, "BepInEx", "config", "MELDARIA", "TimedTerminalSequence");
         Assert.True(File.Exists(Path.Combine(folder, "Template.json")));
-        var reload = Capture(() => MELDARIATimedTerminalSequenceManager.Current.Init());
+        var reload = Game.Capture(() => MELDARIATimedTerminalSequenceManager.Current.Init());
         Assert.Contains("Unknown.json' MainLevelLayout could not be resolved: No_Such_Layout", reload);
         Assert.Contains("Relay.json' MainLevelLayout resolved as 400 (level-layout-datablock:TTS_Relay)", reload);
         Assert.Contains("Scans.json' MainLevelLayout resolved as 401 (numeric-string)", reload);
@@ -248,14 +249,4 @@ public class TimedTerminalSequenceTests
         Assert.Contains("\"Status\":2", State(Game.Run("""event {"Type": 2009, "WorldEventObjectFilter": "TTS:0:VERIFY:0"}""")));
     }
 
-    private static string Capture(Action a)
-    {
-        Game.EnsureStarted();
-        var old = Console.Out;
-        var sw = new StringWriter();
-        Console.SetOut(sw);
-        try { a(); }
-        finally { Console.SetOut(old); }
-        return sw.ToString();
-    }
 }

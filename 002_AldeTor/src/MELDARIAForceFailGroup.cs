@@ -85,46 +85,27 @@ namespace AldeTor
         }
 
         private void OnStateChanged(MELDARIAAllDownEventGroupReplicationState oldState, MELDARIAAllDownEventGroupReplicationState newState, bool isRecall)
-        {
-            Enabled = newState.enabled;
-            // Slot i maps to checkP(i + 1).
-            _slots[0] = newState.checkP1;
-            _slots[1] = newState.checkP2;
-            _slots[2] = newState.checkP3;
-            _slots[3] = newState.checkP4;
-        }
+            => (Enabled, _slots[0], _slots[1], _slots[2], _slots[3]) = (newState.enabled, newState.checkP1, newState.checkP2, newState.checkP3, newState.checkP4);
 
-        private MELDARIAAllDownEventGroupReplicationState GetSyncState() => new MELDARIAAllDownEventGroupReplicationState
-        {
-            enabled = Enabled,
-            checkP1 = _slots[0],
-            checkP2 = _slots[1],
-            checkP3 = _slots[2],
-            checkP4 = _slots[3]
-        };
+        private MELDARIAAllDownEventGroupReplicationState GetSyncState()
+            => new() { enabled = Enabled, checkP1 = _slots[0], checkP2 = _slots[1], checkP3 = _slots[2], checkP4 = _slots[3] };
 
         internal static MELDARIAForceFailGroup? Instantiate()
         {
             // Checked before an id is allotted, so every peer allots the same ids in the same order.
             if (!MELDARIAStateReplicatorCompat.CanCreateReplicator("MELDARIA FF"))
-            {
                 return null;
-            }
             uint replicatorID = ExtraObjectiveSetup.EOSNetworking.AllotForeverReplicatorID();
-            if (replicatorID == 0)
+            var replicator = replicatorID == 0 ? null
+                : MELDARIAStateReplicatorCompat.Create<MELDARIAAllDownEventGroupReplicationState>(replicatorID, default, LifeTimeType.Forever, "MELDARIA FF");
+            if (replicator == null)
             {
-                MELDARIARuntime.Log?.LogError("MELDARIA FF could not allocate a network replicator id.");
+                MELDARIARuntime.Log?.LogError("MELDARIA FF could not create its network replicator.");
                 return null;
             }
 
-            var group = new MELDARIAForceFailGroup();
-            group._stateReplicator = MELDARIAStateReplicatorCompat.Create<MELDARIAAllDownEventGroupReplicationState>(replicatorID, default, LifeTimeType.Forever, "MELDARIA FF");
-            if (group._stateReplicator == null)
-            {
-                return null;
-            }
-
-            group._stateReplicator.OnStateChanged += group.OnStateChanged;
+            var group = new MELDARIAForceFailGroup { _stateReplicator = replicator };
+            replicator.OnStateChanged += group.OnStateChanged;
             group.ResetUnsynced();
             return group;
         }
