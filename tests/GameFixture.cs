@@ -29,6 +29,10 @@ public static class Game
         return root;
     }
 
+    /// <summary>The game starts with the test assembly, so every test finds it started.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartWithTheTests() => EnsureStarted();
+
     public static void EnsureStarted()
     {
         lock (s_lock)
