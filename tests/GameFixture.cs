@@ -39,7 +39,7 @@ public static class Game
         {
             if (s_started) return;
             s_started = true;
-            Capture(() => StandIn.Host.Start(Root, Example.Plugins));
+            Capture(() => StandIn.Host.Start(Root, Example.Plugins([])));
         }
     }
 
