@@ -90,7 +90,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void Json_string_bodies_unescape_known_escapes_and_keep_unknown_or_cut_off_ones()
+    public void Json_string_bodies_unescape_and_a_body_that_is_not_json_stays_as_written()
     {
         Assert.Equal("a\"b\\c/d\n\tA", MELDARIAJsonConfig.UnescapeJsonStringForRuntime(@"a\""b\\c\/d\n\t\u0041"));
         Assert.Equal(@"\x \u12", MELDARIAJsonConfig.UnescapeJsonStringForRuntime(@"\x \u12"));

@@ -176,48 +176,18 @@ internal static class MELDARIAJsonConfig
     }
 
     /// <summary>
-    /// Unescapes the body of a JSON string (the text between the quotes): \" \\ \/ \b \f \n \r \t
-    /// and \uXXXX. An unknown or cut-off escape is kept as written.
+    /// Unescapes the body of a JSON string (the text between the quotes); a body that is not valid
+    /// JSON is kept as written.
     /// </summary>
     internal static string UnescapeJsonStringForRuntime(string value)
     {
-        if (string.IsNullOrEmpty(value) || value.IndexOf('\\') < 0)
+        try
+        {
+            return JsonSerializer.Deserialize<string>("\"" + value + "\"") ?? string.Empty;
+        }
+        catch (JsonException)
         {
             return value ?? string.Empty;
         }
-
-        var builder = new StringBuilder(value.Length);
-        for (int i = 0; i < value.Length; i++)
-        {
-            char c = value[i];
-            if (c != '\\' || i + 1 >= value.Length)
-            {
-                builder.Append(c);
-                continue;
-            }
-
-            char escaped = value[i + 1];
-            switch (escaped)
-            {
-                case '"': builder.Append('"'); i++; break;
-                case '\\': builder.Append('\\'); i++; break;
-                case '/': builder.Append('/'); i++; break;
-                case 'b': builder.Append('\b'); i++; break;
-                case 'f': builder.Append('\f'); i++; break;
-                case 'n': builder.Append('\n'); i++; break;
-                case 'r': builder.Append('\r'); i++; break;
-                case 't': builder.Append('\t'); i++; break;
-                case 'u' when i + 5 < value.Length
-                    && ushort.TryParse(value.AsSpan(i + 2, 4), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out ushort code):
-                    builder.Append((char)code);
-                    i += 5;
-                    break;
-                default:
-                    builder.Append(c);
-                    break;
-            }
-        }
-
-        return builder.ToString();
     }
 }
