@@ -41,6 +41,15 @@ public class CoreTests
                 && t.GetMethods(AccessTools.all).Any(m => m.Name is "Prefix" or "Postfix" or "Transpiler" or "Finalizer" || m.GetCustomAttributes(typeof(HarmonyPrefix), false).Any() || m.GetCustomAttributes(typeof(HarmonyPostfix), false).Any())).ToList();
         Assert.True(patchClasses.Count > 10);
         Assert.All(patchClasses, c => Assert.Contains(c, applied));
+        Assert.Contains("MELDARIA custom event registry initialized", Game.StartLog);
+    }
+
+    [Fact]
+    public void A25_Load_starts_the_three_tactical_big_pickup_managers()
+    {
+        Assert.Contains("BigPickupFogBeaconSettingManager started", Game.StartLog);
+        Assert.Contains("BigPickupCustomizationManager started", Game.StartLog);
+        Assert.Contains("LevelSpawnedFogBeaconSettingManager started", Game.StartLog);
     }
 
     [Fact]

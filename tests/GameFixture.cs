@@ -33,13 +33,16 @@ public static class Game
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void StartWithTheTests() => EnsureStarted();
 
+    /// <summary>What the loader and the plug-ins printed at the start.</summary>
+    public static string StartLog { get; private set; } = "";
+
     public static void EnsureStarted()
     {
         lock (s_lock)
         {
             if (s_started) return;
             s_started = true;
-            Capture(() => StandIn.Host.Start(Root, Example.Plugins([])));
+            StartLog = Capture(() => StandIn.Host.Start(Root, Example.Plugins([])));
         }
     }
 
