@@ -166,6 +166,8 @@ public class LaserRoomAndEventScanTests
     {
         Fresh(801, "move 0 0 0 5", "frames 0.2");
         Assert.Contains("filter 'BothHallScans_On'", Game.Run("move 1 10 0 5", "frames 0.2"));
+        // Another scan's change while both stay active runs nothing again.
+        Assert.DoesNotContain("BothHallScans", Game.Run("""event {"Type": 270, "WorldEventObjectFilter": "CargoScan", "Enabled": false}""", "frames 0.2"));
         Assert.DoesNotContain("BothHallScans", Game.Run("move 1 0 0 0", "frames 0.2"));
         Assert.Contains("filter 'BothHallScans_Off'", Game.Run("move 0 0 0 0", "frames 0.2"));
     }

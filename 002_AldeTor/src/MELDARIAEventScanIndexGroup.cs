@@ -5,7 +5,7 @@ using System.Linq;
 namespace AldeTor;
 
 /// <summary>
-/// Treats several scans as one unit, running activate events while all are active and deactivate
+/// Treats several scans as one unit, running activate events when all become active and deactivate
 /// events once all are inactive after a full activation.
 /// </summary>
 internal sealed class MELDARIAEventScanIndexGroup
@@ -15,6 +15,7 @@ internal sealed class MELDARIAEventScanIndexGroup
     private readonly Dictionary<int, MELDARIAEventScanComponent> _eventScansByIndex;
     private bool _initialized;
     private bool _hasActivatedSinceFullInactive;
+    private bool _allActive;
 
     internal MELDARIAEventScanIndexGroup(
         MELDARIAEventScanDefinition definition,
@@ -32,6 +33,8 @@ internal sealed class MELDARIAEventScanIndexGroup
         // taken.
         bool allActive = _requiredIndices.All(index => _eventScansByIndex.TryGetValue(index, out MELDARIAEventScanComponent? eventScan) && eventScan.IsActive);
         bool allInactive = _requiredIndices.All(index => _eventScansByIndex.TryGetValue(index, out MELDARIAEventScanComponent? eventScan) && eventScan.IsInactive);
+        bool wasAllActive = _allActive;
+        _allActive = allActive;
 
         // The first call only records the starting state, so a group already fully active then
         // fires nothing.
@@ -42,11 +45,16 @@ internal sealed class MELDARIAEventScanIndexGroup
             return;
         }
 
-        // There is no previous-state check, so every call with all scans active repeats the log
-        // and the events.
+        // Only a change to all-active logs and runs the events; later calls while all stay
+        // active do nothing.
         if (allActive)
         {
             _hasActivatedSinceFullInactive = true;
+            if (wasAllActive)
+            {
+                return;
+            }
+
             MELDARIARuntime.Log?.LogWarning($"EventScan index group '{_definition.WorldEventObjectFilter}' [{string.Join(",", _requiredIndices)}]: NotAllActive => AllActive");
             if (executeEvents && _definition.UseRequiredEventScanIndicesEvents)
             {
