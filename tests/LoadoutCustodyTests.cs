@@ -15,8 +15,8 @@ public class LoadoutCustodyTests
     private const string Return = "MELDARIA.LoadoutCustody.Return.v1", Ack = "MELDARIA.LoadoutCustody.ReturnAck.v1", Snapshot = "MELDARIA.LoadoutCustody.Snapshot.v1";
 
     /// <summary>A fresh level (700 by default), the local player at the start with all four slots filled.</summary>
-    private static string Fresh(string role = "master", uint layout = 700)
-        => Game.Run(role, "cleanup", $"build {layout} hold", "move 0 0 0 0", "gear 0 201", "gear 0 203", "gear 0 701", "gear 0 702", "builddone");
+    private static string Fresh(string role = "master", uint layout = 700, params string[] between)
+        => Game.Run([role, "cleanup", .. between, $"build {layout} hold", "move 0 0 0 0", "gear 0 201", "gear 0 203", "gear 0 701", "gear 0 702", "builddone"]);
 
     private static string SnapshotOf(string player, int present = 15, int returned = 0)
         => $$"""{"Player": {{player}}, "Present": {{present}}, "Returned": {{returned}}, "Standard": "s", "Special": "p", "Class": "c", "Melee": "m"}""";
@@ -175,10 +175,12 @@ public class LoadoutCustodyTests
     [Fact]
     public void A10_Slot_names_match_in_any_case_and_unknown_names_keep_nothing()
     {
-        var file = WriteDefinition("SlotNames.json", """{ "Enabled": true, "MainLevelLayout": 701, "KeepSlots": [ "gearspecial", "GEARCLASS", "Melee" ] }""");
+        var file = Path.Combine(Game.Root, "BepInEx/config/MELDARIA/LoadoutCustody/SlotNames.json");
         try
         {
-            var log = Fresh(layout: 701);
+            // Saved between levels, while the last level (700) is still the active expedition.
+            Fresh();
+            var log = Fresh("master", 701, """write BepInEx/config/MELDARIA/LoadoutCustody/SlotNames.json { "Enabled": true, "MainLevelLayout": 701, "KeepSlots": [ "gearspecial", "GEARCLASS", "Melee" ] }""", "frames 0.1");
             Assert.Equal(new[] { "GearStandard", "GearMelee" }, Regex.Matches(log, @"custody took (\w+)\.").Select(m => m.Groups[1].Value));
         }
         finally { Remove(file); }

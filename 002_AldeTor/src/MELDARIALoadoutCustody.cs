@@ -185,10 +185,11 @@ namespace AldeTor
             try
             {
                 var reloaded = LoadActiveDefinition(_configFolder);
-                // Before a level is ready, the whole definition is replaced.
+                // Before a level is ready, the whole definition is replaced. Between levels none is
+                // kept, so the next level's BeginLevel loads it for that level's layout.
                 if (!_ready)
                 {
-                    _definition = reloaded;
+                    _definition = _activeConfigFolder.Length == 0 ? null : reloaded;
                     MELDARIARuntime.Log?.LogMessage("Loadout custody config reloaded; next expedition will use the updated definition.");
                 }
                 else if (reloaded != null && _definition != null && Mask(reloaded.KeepSlots, false) == KeepMask)
