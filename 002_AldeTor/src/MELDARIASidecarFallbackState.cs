@@ -271,9 +271,9 @@ internal static class MELDARIAType2004SidecarStore
             queue.Enqueue(item);
         }
 
-        // Vanilla events whose signature matches no queued definition take the next definition in
-        // document order. This queue is separate from the signature queues.
-        var fallbackQueue = new Queue<MELDARIAType2004EventData>(parsed);
+        // Vanilla events whose signature matches no queued definition wait until every signature
+        // match is bound.
+        var unmatched = new List<WardenObjectiveEventData>();
 
         foreach (var e in type2004Events)
         {
@@ -284,15 +284,23 @@ internal static class MELDARIAType2004SidecarStore
             {
                 match = signatureQueue.Dequeue();
             }
-            else if (fallbackQueue.Count > 0)
+            else
             {
-                match = fallbackQueue.Dequeue();
+                unmatched.Add(e);
             }
 
-            // Events left unmatched get no pointer entry. TryGet resolves them later by signature
-            // or the single fallback.
             if (match != null)
                 ByEventPointer[e.Pointer] = match;
+        }
+
+        // They take, in document order, the definitions that no signature match took. Events left
+        // unmatched get no pointer entry. TryGet resolves them later by signature or the single
+        // fallback.
+        var fallbackQueue = new Queue<MELDARIAType2004EventData>(parsed.Where(left => signatureQueues.Values.Any(queue => queue.Contains(left))));
+        foreach (var e in unmatched)
+        {
+            if (fallbackQueue.Count > 0)
+                ByEventPointer[e.Pointer] = fallbackQueue.Dequeue();
         }
     }
 

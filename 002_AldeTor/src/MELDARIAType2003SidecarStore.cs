@@ -294,8 +294,8 @@ internal static class MELDARIAType2003SidecarStore
             queue.Enqueue(data);
         }
 
-        // Events with no keyed match take definitions from this queue in document order.
-        Queue<MELDARIAType2003EventData> fallback = new(parsed);
+        // Events with no keyed match wait until every keyed match is bound.
+        List<WardenObjectiveEventData> unmatched = new();
 
         foreach (WardenObjectiveEventData e in liveEvents)
         {
@@ -310,15 +310,25 @@ internal static class MELDARIAType2003SidecarStore
             {
                 data = queue.Dequeue();
             }
-            else if (fallback.Count > 0)
+            else
             {
-                data = fallback.Dequeue();
+                unmatched.Add(e);
             }
 
             if (data != null)
             {
                 // Overwrites any earlier binding for the same pointer.
                 ByEventPointer[e.Pointer] = data;
+            }
+        }
+
+        // They take, in document order, the definitions that no keyed match took.
+        Queue<MELDARIAType2003EventData> fallback = new(parsed.Where(left => queues.Values.Any(keyed => keyed.Contains(left))));
+        foreach (WardenObjectiveEventData e in unmatched)
+        {
+            if (fallback.Count > 0)
+            {
+                ByEventPointer[e.Pointer] = fallback.Dequeue();
             }
         }
     }

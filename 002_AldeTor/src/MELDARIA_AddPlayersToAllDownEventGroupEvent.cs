@@ -251,8 +251,8 @@ internal static class MELDARIAType2005SidecarStore
             queue.Enqueue(data);
         }
 
-        // Events whose signature matched nothing in this JSON take definitions in document order.
-        Queue<MELDARIAType2005EventData> any = new(parsed);
+        // Events whose signature matched nothing in this JSON wait until every exact match is bound.
+        List<WardenObjectiveEventData> unmatched = new();
 
         foreach (WardenObjectiveEventData actual in actualEvents)
         {
@@ -267,15 +267,25 @@ internal static class MELDARIAType2005SidecarStore
             {
                 data = exact.Dequeue();
             }
-            else if (any.Count > 0)
+            else
             {
-                data = any.Dequeue();
+                unmatched.Add(actual);
             }
 
             if (data != null)
             {
                 // Overwrites any earlier binding for this pointer, so the latest capture wins.
                 ByEventPointer[actual.Pointer] = data;
+            }
+        }
+
+        // They take, in document order, the definitions that no exact match took.
+        Queue<MELDARIAType2005EventData> any = new(parsed.Where(left => bySignature.Values.Any(queue => queue.Contains(left))));
+        foreach (WardenObjectiveEventData actual in unmatched)
+        {
+            if (any.Count > 0)
+            {
+                ByEventPointer[actual.Pointer] = any.Dequeue();
             }
         }
     }
