@@ -50,6 +50,16 @@ public class EventGroupTests : IDisposable
     }
 
     [Fact]
+    public void A5_A6_Definitions_in_a_scanned_file_that_names_the_type_give_2004_and_2005_their_events()
+    {
+        // BepInEx/Custom/EventGroupsByName.json writes both types by their event names only.
+        var log = Fresh("""event {"Type": 2004, "Count": 2, "Enabled": true, "Position": {"x": 0, "y": 0, "z": 55}}""",
+            """event {"Type": 2005, "Count": 2, "Enabled": true, "Position": {"x": 0, "y": 0, "z": 55}}""");
+        Assert.Matches(@"death event group 2: added \d/\d player\(s\), Events=1\.", log);
+        Assert.Matches(@"all-down event group 2: added \d/\d player\(s\), Events=1\.", log);
+    }
+
+    [Fact]
     public void A5_A_down_reported_twice_runs_the_2004_events_once_and_a_revive_rearms_them()
     {
         Fresh("terminal 0 DEATH_ALL");

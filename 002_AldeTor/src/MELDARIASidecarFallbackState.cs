@@ -189,9 +189,9 @@ internal static class MELDARIAType2004SidecarStore
                     continue;
                 }
 
-                // This is a cheap text prefilter. A file must contain "2004" somewhere, even if
-                // its Type is written by name, or it is never parsed.
-                if (text.IndexOf("2004", StringComparison.OrdinalIgnoreCase) < 0)
+                // This is a cheap text prefilter. A file must contain "2004" or the event name
+                // somewhere, or it is never parsed.
+                if (text.IndexOf("2004", StringComparison.OrdinalIgnoreCase) < 0 && text.IndexOf(nameof(MELDARIACustomEventType.MELDARIA_AddPlayersToDeathEventGroup), StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
 
                 var parsed = ParseType2004Nodes(text);
@@ -222,7 +222,7 @@ internal static class MELDARIAType2004SidecarStore
     /// </summary>
     internal static void Capture(string json, object? result)
     {
-        if (_isDeserializingSidecarEvents || string.IsNullOrWhiteSpace(json) || json.IndexOf("2004", StringComparison.OrdinalIgnoreCase) < 0)
+        if (_isDeserializingSidecarEvents || string.IsNullOrWhiteSpace(json) || (json.IndexOf("2004", StringComparison.OrdinalIgnoreCase) < 0 && json.IndexOf(nameof(MELDARIACustomEventType.MELDARIA_AddPlayersToDeathEventGroup), StringComparison.OrdinalIgnoreCase) < 0))
             return;
 
         var parsed = ParseType2004Nodes(json);

@@ -115,7 +115,7 @@ internal static class MELDARIAType2003SidecarStore
 
                 // Fast filter before full JSON parsing.
                 if (text.IndexOf("TargetItemIndex", StringComparison.OrdinalIgnoreCase) < 0
-                    || text.IndexOf("2003", StringComparison.OrdinalIgnoreCase) < 0)
+                    || (text.IndexOf("2003", StringComparison.OrdinalIgnoreCase) < 0 && text.IndexOf("MELDARIA_CheckPocketItemCarrierInScope", StringComparison.OrdinalIgnoreCase) < 0))
                 {
                     continue;
                 }

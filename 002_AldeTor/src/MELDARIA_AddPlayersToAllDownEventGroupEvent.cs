@@ -172,8 +172,8 @@ internal static class MELDARIAType2005SidecarStore
                     continue;
                 }
 
-                // Cheap text prefilter. Only files containing "2005" somewhere are parsed.
-                if (text.IndexOf("2005", StringComparison.OrdinalIgnoreCase) < 0)
+                // Cheap text prefilter. Only files containing "2005" or the event name somewhere are parsed.
+                if (text.IndexOf("2005", StringComparison.OrdinalIgnoreCase) < 0 && text.IndexOf("MELDARIA_AddPlayersToAllDownEventGroup", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     continue;
                 }
@@ -208,12 +208,12 @@ internal static class MELDARIAType2005SidecarStore
 
     /// <summary>
     /// Returns at once while DeserializeEvents is running, so the nested Events lists parsed out of
-    /// a definition are not captured as definitions themselves. Text without "2005" anywhere is
-    /// skipped before any parsing.
+    /// a definition are not captured as definitions themselves. Text with neither "2005" nor the
+    /// event name anywhere is skipped before any parsing.
     /// </summary>
     internal static void Capture(string json, object? result)
     {
-        if (_isDeserializingSidecarEvents || string.IsNullOrWhiteSpace(json) || json.IndexOf("2005", StringComparison.OrdinalIgnoreCase) < 0)
+        if (_isDeserializingSidecarEvents || string.IsNullOrWhiteSpace(json) || (json.IndexOf("2005", StringComparison.OrdinalIgnoreCase) < 0 && json.IndexOf("MELDARIA_AddPlayersToAllDownEventGroup", StringComparison.OrdinalIgnoreCase) < 0))
         {
             return;
         }
