@@ -89,11 +89,12 @@ internal sealed class MELDARIAEventScanManager
             comp.ExecuteEventsLocally = true;
             comp.Setup();
 
-            // A component without a replicator is returned to the pool before registration, so
-            // every registered scan has a non-null StateReplicator, and the toggle code depends on
-            // that.
+            // A component without a replicator is destroyed and its object returned to the pool
+            // before registration, so every registered scan has a non-null StateReplicator, and the
+            // toggle code depends on that.
             if (comp.StateReplicator == null)
             {
+                Object.Destroy(comp);
                 MELDARIAVisualObjectPool.Current.Return(eventObj);
                 MELDARIARuntime.Log?.LogError($"EventScan '{def.WorldEventObjectFilter}' was not registered because setup did not complete.");
                 return;

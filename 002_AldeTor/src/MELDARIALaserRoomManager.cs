@@ -189,7 +189,7 @@ internal sealed class MELDARIALaserRoomManager
         int filesFailed = 0;
         var seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (string file in Directory.EnumerateFiles(_definitionPath, "*.json", SearchOption.TopDirectoryOnly))
+        foreach (string file in Directory.EnumerateFiles(_definitionPath, "*.json", SearchOption.AllDirectories))
         {
             try
             {

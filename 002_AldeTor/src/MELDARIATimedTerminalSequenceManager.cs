@@ -220,7 +220,7 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
         var loadedFiles = 0;
         var failedFiles = 0;
 
-        foreach (var file in Directory.EnumerateFiles(_definitionPath, "*.json", SearchOption.TopDirectoryOnly))
+        foreach (var file in Directory.EnumerateFiles(_definitionPath, "*.json", SearchOption.AllDirectories))
         {
             try
             {

@@ -186,8 +186,9 @@ internal readonly struct MELDARIAType2003Signature : IEquatable<MELDARIAType2003
             {
                 if (jv.TryGetValue<float>(out float f)) return f;
                 if (jv.TryGetValue<double>(out double d)) return (float)d;
-                // A string is parsed with the current culture's number format.
-                if (jv.TryGetValue<string>(out string s) && float.TryParse(s, out float parsed)) return parsed;
+                // A string is parsed with the invariant culture, so "1.5" reads the same under any
+                // system locale.
+                if (jv.TryGetValue<string>(out string s) && float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float parsed)) return parsed;
             }
         }
         catch

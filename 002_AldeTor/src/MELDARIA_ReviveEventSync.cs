@@ -176,6 +176,7 @@ namespace AldeTor
             if (_remoteSession != 0) RetiredSessions.Add(_remoteSession);
             _remoteSession = 0;
             _received = default;
+            ClientCopies.Clear();
             // OR-ing in 1 keeps the session nonzero, because receivers treat session 0 as invalid.
             // Low bits ending ...1110 become ...1111.
             _session = BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0) | 1;
