@@ -113,6 +113,8 @@ public class AwoPocketItemBigPickupTests
         Vault();
         var zone1 = Game.Run("move 1 30 0 0", """event {"Type": 2003, "LocalIndex": "Zone_1"}""");
         Assert.True(Ran(zone1, "KeycardLeftBehind"));
+        // Enabled, a filter and a position take no part in the match.
+        Assert.True(Ran(Game.Run("""event {"Type": 2003, "LocalIndex": "Zone_1", "Enabled": true, "WorldEventObjectFilter": "Vault"}"""), "KeycardLeftBehind"));
         var any = Game.Run("""event {"Type": 2003}""");
         Assert.True(Ran(any, "KeycardCarriedOut"));
         Assert.DoesNotContain("same vanilla signature", any);

@@ -173,15 +173,12 @@ public class LaserRoomAndEventScanTests
     }
 
     [Fact]
-    public void Event_scan_events_whose_values_differ_from_their_JSON_keep_their_own_2003_2004_and_2005_definitions()
+    public void Event_scan_events_whose_values_differ_from_their_JSON_keep_their_own_2004_and_2005_definitions()
     {
-        // Each second event matches no key taken from its JSON: a 2003 key leaves Enabled out, and a
-        // 2004 or 2005 whose JSON leaves Enabled out is read as disabled by the game, enabled by the key.
+        // Each second event leaves Enabled out: the game reads it as disabled, its JSON's key as enabled.
         const string file = "BepInEx/config/MELDARIA/EventScan/Sidecars.json";
         const string one = """{"Type": 1, "WorldEventObjectFilter": "A"}""", at = """ "Position": {"x": 0, "y": 0, "z": -10}""";
         var events = $$"""
-            {"Type": 2003, "Count": 1, "TargetItemIndex": 5, "RequireAnyCarrier": false, "Events": [{{one}}]},
-            {"Type": 2003, "Count": 2, "Enabled": true, "TargetItemIndex": 5, "RequireAnyCarrier": false, "Events": [{"Type": 1, "WorldEventObjectFilter": "Check_B"}]},
             {"Type": 2004, "Count": 2, "Enabled": true,{{at}}, "Events": [{{one}}]}, {"Type": 2004, "Count": 3,{{at}}, "Events": [{{one}}, {{one}}]},
             {"Type": 2005, "Count": 2, "Enabled": true,{{at}}, "Events": [{{one}}]}, {"Type": 2005, "Count": 3,{{at}}, "Events": [{{one}}, {{one}}]}
             """.ReplaceLineEndings(" ");
@@ -189,7 +186,6 @@ public class LaserRoomAndEventScanTests
         {
             Game.Run($$"""write {{file}} {"MainLevelLayout": 701, "Definitions": [{"WorldEventObjectFilter": "Sidecars", "Index": 9, "Position": {"x": 0, "y": 0, "z": -10}, "Radius": 2, "ActiveCondition": {"RequiredPlayerCount": 1}, "EventsOnActivate": [{{events}}]}]}""");
             var log = Fresh(701, "move 0 0 0 -10", "frames 0.2");
-            Assert.Contains("filter 'Check_B'", log);
             Assert.Matches(@"death event group 3: added \d/\d player\(s\), Events=2\.", log);
             Assert.Matches(@"all-down event group 3: added \d/\d player\(s\), Events=2\.", log);
         }

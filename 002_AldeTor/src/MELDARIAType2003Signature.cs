@@ -8,7 +8,7 @@ namespace AldeTor;
 
 /// <summary>
 /// Value key for pairing a loaded event with a JSON definition. It is built either from a live
-/// event or from raw JSON, so both sides compare on the same fields.
+/// event or from raw JSON.
 /// </summary>
 internal readonly struct MELDARIAType2003Signature : IEquatable<MELDARIAType2003Signature>
 {
@@ -39,15 +39,19 @@ internal readonly struct MELDARIAType2003Signature : IEquatable<MELDARIAType2003
         _posZ = Mathf.RoundToInt(position.z * 100f);
     }
 
+    /// <summary>
+    /// Like the keys taken from definitions, it holds only layer, dimension, zone and count, so
+    /// Enabled, filter and position stay false, empty and zero.
+    /// </summary>
     internal static MELDARIAType2003Signature FromEvent(WardenObjectiveEventData e)
         => new(
             (int)e.Layer,
             (int)e.DimensionIndex,
             (int)e.LocalIndex,
             e.Count,
-            e.Enabled,
-            e.WorldEventObjectFilter,
-            e.Position
+            false,
+            string.Empty,
+            Vector3.zero
         );
 
     internal static MELDARIAType2003Signature FromJson(JsonObject node)
