@@ -50,11 +50,12 @@ public class EventGroupTests : IDisposable
     }
 
     [Fact]
-    public void A5_A6_Definitions_in_a_scanned_file_that_names_the_type_give_2004_and_2005_their_events()
+    public void A4_A5_A6_Definitions_in_BepInEx_Custom_that_name_the_type_give_2003_2004_and_2005_their_events()
     {
-        // BepInEx/Custom/EventGroupsByName.json writes both types by their event names only.
-        var log = Fresh("""event {"Type": 2004, "Count": 2, "Enabled": true, "Position": {"x": 0, "y": 0, "z": 55}}""",
+        // BepInEx/Custom/ByEventName.json writes the types by their event names only.
+        var log = Fresh("""event {"Type": 2003, "Count": 5}""", """event {"Type": 2004, "Count": 2, "Enabled": true, "Position": {"x": 0, "y": 0, "z": 55}}""",
             """event {"Type": 2005, "Count": 2, "Enabled": true, "Position": {"x": 0, "y": 0, "z": 55}}""");
+        Assert.Contains("filter 'Named_Check_Passed'", log);
         Assert.Matches(@"death event group 2: added \d/\d player\(s\), Events=1\.", log);
         Assert.Matches(@"all-down event group 2: added \d/\d player\(s\), Events=1\.", log);
     }

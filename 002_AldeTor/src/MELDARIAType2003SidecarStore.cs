@@ -160,6 +160,7 @@ internal static class MELDARIAType2003SidecarStore
 
         try { AddRoot(Paths.PluginPath); } catch { }
         try { AddRoot(Path.Combine(Paths.GameRootPath, "BepInEx", "GameData")); } catch { }
+        try { AddRoot(Path.Combine(Paths.GameRootPath, "BepInEx", "Custom")); } catch { }
 
         foreach (string root in roots)
         {
