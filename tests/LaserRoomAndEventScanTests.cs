@@ -173,21 +173,25 @@ public class LaserRoomAndEventScanTests
     }
 
     [Fact]
-    public void Event_scan_events_whose_values_differ_from_their_JSON_keep_their_own_2004_and_2005_definitions()
+    public void Event_scan_events_keep_their_own_2004_2005_and_2013_definitions_from_one_level_to_the_next()
     {
-        // Each second event leaves Enabled out: the game reads it as disabled, its JSON's key as enabled.
+        // Each second 2004 and 2005 leaves Enabled out: the game reads it as disabled, its JSON's key
+        // as enabled. At the second build the scan file is cached, and the build start has refreshed revives.
         const string file = "BepInEx/config/MELDARIA/EventScan/Sidecars.json";
         const string one = """{"Type": 1, "WorldEventObjectFilter": "A"}""", at = """ "Position": {"x": 0, "y": 0, "z": -10}""";
         var events = $$"""
             {"Type": 2004, "Count": 2, "Enabled": true,{{at}}, "Events": [{{one}}]}, {"Type": 2004, "Count": 3,{{at}}, "Events": [{{one}}, {{one}}]},
-            {"Type": 2005, "Count": 2, "Enabled": true,{{at}}, "Events": [{{one}}]}, {"Type": 2005, "Count": 3,{{at}}, "Events": [{{one}}, {{one}}]}
+            {"Type": 2005, "Count": 2, "Enabled": true,{{at}}, "Events": [{{one}}]}, {"Type": 2005, "Count": 3,{{at}}, "Events": [{{one}}, {{one}}]},
+            {"Type": 2013, "Count": 1, "Enabled": true, "Events": [{"Type": 1, "WorldEventObjectFilter": "Scan_Revived"}]}
             """.ReplaceLineEndings(" ");
         try
         {
             Game.Run($$"""write {{file}} {"MainLevelLayout": 701, "Definitions": [{"WorldEventObjectFilter": "Sidecars", "Index": 9, "Position": {"x": 0, "y": 0, "z": -10}, "Radius": 2, "ActiveCondition": {"RequiredPlayerCount": 1}, "EventsOnActivate": [{{events}}]}]}""");
+            Fresh(701);
             var log = Fresh(701, "move 0 0 0 -10", "frames 0.2");
             Assert.Matches(@"death event group 3: added \d/\d player\(s\), Events=2\.", log);
             Assert.Matches(@"all-down event group 3: added \d/\d player\(s\), Events=2\.", log);
+            Assert.Contains("filter 'Scan_Revived'", Game.Run("down 1", "revive 1"));
         }
         finally { Game.Run($"write {file}", "cleanup"); }
     }

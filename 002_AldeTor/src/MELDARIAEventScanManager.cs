@@ -324,6 +324,8 @@ internal sealed class MELDARIAEventScanManager
                 && cached.Length == fileInfo.Length)
             {
                 conf = cached.Definition;
+                // The revive store forgets its captures at each build start, so it captures again.
+                MELDARIAReviveSidecarStore.Capture(File.ReadAllText(file), conf);
                 return conf != null;
             }
 
@@ -357,7 +359,8 @@ internal sealed class MELDARIAEventScanManager
                 return false;
             }
 
-            // Sidecar capture runs only when the content is parsed, never on a cache hit.
+            // Sidecar capture runs when the content is parsed; on a cache hit only the revive store
+            // captures again.
             MELDARIAType2003SidecarStore.Capture(content, conf);
             MELDARIAType2004SidecarStore.Capture(content, conf);
             MELDARIAType2005SidecarStore.Capture(content, conf);
