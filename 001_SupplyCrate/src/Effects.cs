@@ -81,8 +81,8 @@ internal static partial class Effects {
     }
 
     // ----- weapon/gear: replacement by inventory slot -----
-    private static readonly System.Collections.Generic.Dictionary<uint, InventorySlot> s_slotCache = new();
-    private static readonly System.Collections.Generic.HashSet<string> s_missingNames = new();
+    private static readonly Dictionary<uint, InventorySlot> s_slotCache = new();
+    private static readonly HashSet<string> s_missingNames = new();
 
     /// <summary>
     /// Tool and any unlisted value map to GearClass, the same as Class.
@@ -121,14 +121,14 @@ internal static partial class Effects {
 
     }
 
-    private static System.Collections.Generic.Dictionary<uint, uint> s_checksumToID;
+    private static Dictionary<uint, uint> s_checksumToID;
     /// <summary>
     /// Built once and kept until ResetCache. Blocks whose GearJSON fails to parse are skipped, and
     /// when two blocks share a checksum the first one seen keeps it.
     /// </summary>
     private static void BuildChecksumMap() {
         if (s_checksumToID != null) return;
-        s_checksumToID = new System.Collections.Generic.Dictionary<uint, uint>();
+        s_checksumToID = new Dictionary<uint, uint>();
         foreach (var b in PlayerOfflineGearDataBlock.GetAllBlocksForEditor()) {
             if (b == null || string.IsNullOrEmpty(b.GearJSON)) continue;
             try {
@@ -159,7 +159,7 @@ internal static partial class Effects {
 
     // PlayerOfflineGearDataBlock has no helper for lookup by name, so we make one using the
     // .name field (case-sensitive). Duplicate names across blocks resolve to the first block found.
-    private static System.Collections.Generic.Dictionary<string, uint> s_nameToID;
+    private static Dictionary<string, uint> s_nameToID;
     private static bool s_rawInit;
     private static bool s_rawOk;
     private static uint s_offPublicName;
@@ -194,14 +194,14 @@ internal static partial class Effects {
     /// <summary>
     /// Null when the player has nothing in that slot.
     /// </summary>
-    private static Gear.GearIDRange GetGear(PlayerAgent p, InventorySlot slot) {
-        Player.BackpackItem item = null;
-        if (!Player.PlayerBackpackManager.TryGetItem(p.Owner, slot, ref item)) return null;
+    private static GearIDRange GetGear(PlayerAgent p, InventorySlot slot) {
+        BackpackItem item = null;
+        if (!PlayerBackpackManager.TryGetItem(p.Owner, slot, ref item)) return null;
         return item?.GearIDRange;
     }
 
     // persistentID -> weapon display name, filled by GearName
-    private static readonly System.Collections.Generic.Dictionary<uint, string> s_nameCache = new();
+    private static readonly Dictionary<uint, string> s_nameCache = new();
     /// <summary>
     /// The result is cached per persistentID, including the fallback to block.name used when
     /// GearJSON fails to parse or yields an empty name.
@@ -252,12 +252,12 @@ internal static partial class Effects {
         } catch (Exception e) { log.Append($" raw!{e.GetType().Name}: {e.Message}"); }
         return null;
     }
-    private static readonly System.Collections.Generic.HashSet<string> s_nameLogged = new();
+    private static readonly HashSet<string> s_nameLogged = new();
     /// <summary>
     /// Returns "" for null gear. Otherwise the name comes from the archetype, then the category's
     /// PublicName, then the gear's PublicGearName.
     /// </summary>
-    public static string DisplayName(Gear.GearIDRange gear) {
+    public static string DisplayName(GearIDRange gear) {
         if (gear == null) return "";
         string genName = gear.PublicGearName;
         var log = new StringBuilder();
@@ -302,7 +302,7 @@ internal static partial class Effects {
     }
 
     // base-game gear swap: equips the target gear, tagged with its offline gear id
-    public static bool Swap(Effects.SwapPlan plan) {
+    public static bool Swap(SwapPlan plan) {
         if (!plan.Valid) return false;
         try {
             // The tag lets GetOfflineGearID recover the id without a checksum lookup. plan.Slot is
