@@ -64,6 +64,5 @@ public class MapEntry
 /// <summary>Position and Rotation (Euler angles) are read by Json's Vector3 converter.</summary>
 internal static class VectorExtensions
 {
-    public static Vector3 ToVector3(this Vector3 v) => v;
     public static Quaternion ToQuaternion(this Vector3 euler) => Quaternion.Euler(euler);
 }

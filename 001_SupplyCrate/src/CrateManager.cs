@@ -58,7 +58,7 @@ internal static class CrateManager
     {
         foreach (var c in s_crates.Values)
         {
-            if (c.Interact != null && ((Il2CppObjectBase)c.Interact).Pointer == interactPtr)
+            if (c.Interact != null && c.Interact.Pointer == interactPtr)
             {
                 crate = c;
                 return true;
@@ -163,7 +163,7 @@ internal static class CrateManager
         }
 
         var go = UnityEngine.Object.Instantiate(assetGo);
-        go.transform.SetPositionAndRotation(def.Position.ToVector3(), def.Rotation.ToQuaternion());
+        go.transform.SetPositionAndRotation(def.Position, def.Rotation.ToQuaternion());
 
         // Prefers an Interact_Timed under the "Interaction" child, including inactive ones, then
         // falls back to the whole prefab.
