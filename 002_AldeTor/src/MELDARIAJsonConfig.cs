@@ -24,7 +24,7 @@ internal sealed class MELDARIAConfigDocument
 /// </summary>
 internal sealed class MELDARIALevelRule
 {
-    public List<uint> OfflineIDs { get; set; } = new();
+    public List<uint> LevelLayoutIDs { get; set; } = new();
     public List<string> LevelLayoutIDStrings { get; set; } = new();
 }
 
@@ -163,7 +163,7 @@ internal static class MELDARIAJsonConfig
             {
                 if (id.ValueKind == JsonValueKind.Number && id.TryGetUInt32(out uint number))
                 {
-                    rule.OfflineIDs.Add(number);
+                    rule.LevelLayoutIDs.Add(number);
                 }
                 else if (id.ValueKind == JsonValueKind.String)
                 {

@@ -151,7 +151,7 @@ namespace AldeTor
                 {
                     // Layout ID 0 means no active level, so it never matches, even if a rule lists
                     // 0.
-                    if (layoutId != 0 && rule.OfflineIDs.Contains(layoutId))
+                    if (layoutId != 0 && rule.LevelLayoutIDs.Contains(layoutId))
                     {
                         matchedConfig = document;
                         matchedRule = rule;
