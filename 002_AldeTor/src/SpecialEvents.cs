@@ -69,7 +69,7 @@ namespace AldeTor
                 // Every event goes into the result, not just the type 2009 ones. The list is used
                 // only if at least one event matches.
                 events.Add(eventData);
-                if ((int)eventData.Type == 2009)
+                if ((int)eventData.Type == (int)MELDARIACustomEventType.MELDARIA_TimedTerminalSequenceCommand)
                 {
                     hasRunTimedCommand = true;
                 }
