@@ -86,7 +86,7 @@ namespace AldeTor
 
             try
             {
-                if (SNetwork.SNet.HasMaster || SNetwork.SNet.IsMaster || SNetwork.SNet.IsInLobby)
+                if (SNet.HasMaster || SNet.IsMaster || SNet.IsInLobby)
                 {
                     Init();
                 }
@@ -138,7 +138,7 @@ namespace AldeTor
 
         private static void OnReceiveTimedTerminalConfirm(ulong sender, MELDARIATimedTerminalSequenceConfirmPacket packet)
         {
-            if (SNetwork.SNet.IsMaster)
+            if (SNet.IsMaster)
             {
                 return;
             }

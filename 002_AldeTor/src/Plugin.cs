@@ -80,7 +80,7 @@ namespace AldeTor
             MELDARIABigPickupCarryOnBackManager.Current.Init();
             // Current is read only for its side effect, and the value is discarded.
             _ = VisualManager.Current;
-            _ = MELDARIAPort.MELDARIAOverride.ResourceStations.ResourceStationManager.Current;
+            _ = ResourceStationManager.Current;
             _ = ExpeditionIntelNotifier.Current;
             _ = SuccessPageCustomizationManager.Current;
             BigPickupFogBeaconSettingManager.Current.Init();
@@ -98,7 +98,7 @@ namespace AldeTor
         /// </summary>
         private static void SafePatchAll(Harmony harmony, ManualLogSource log)
         {
-            foreach (Type type in System.Reflection.Assembly.GetExecutingAssembly().GetTypes())
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
             {
                 // Only classes that carry the attribute at type level are processed. A class with
                 // HarmonyPatch only on its methods is skipped.

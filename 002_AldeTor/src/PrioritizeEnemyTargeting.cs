@@ -31,7 +31,7 @@ namespace AldeTor
             }
 
             var owner = __instance.m_owner;
-            if (owner.Locomotion.m_currentState.m_stateEnum == Enemies.ES_StateEnum.ScriptedPass)
+            if (owner.Locomotion.m_currentState.m_stateEnum == ES_StateEnum.ScriptedPass)
             {
                 return; // EOS ScriptedPath
             }

@@ -89,14 +89,14 @@ namespace AldeTor
     [HarmonyPatch(typeof(EOSWardenEventManager), nameof(EOSWardenEventManager.AddEventDefinition))]
     internal static class MELDARIAEventLogRegistrationPatch
     {
-        private static void Postfix(bool __result, uint eventID, System.Action<GameData.WardenObjectiveEventData> definition)
+        private static void Postfix(bool __result, uint eventID, Action<WardenObjectiveEventData> definition)
         {
             // Every registration goes to the event log, whether it succeeded or not.
             MELDARIAEventLog.TrackRegistration(__result, eventID, definition);
         }
     }
 
-    [HarmonyPatch(typeof(EOSLogger), nameof(EOSLogger.Debug), new System.Type[] { typeof(string) })]
+    [HarmonyPatch(typeof(EOSLogger), nameof(EOSLogger.Debug), new Type[] { typeof(string) })]
     internal static class MELDARIAEventLogDebugPatch
     {
         private static bool Prefix(string str)
