@@ -69,7 +69,7 @@ namespace AldeTor
                 // Every event goes into the result, not just the type 2009 ones. The list is used
                 // only if at least one event matches.
                 events.Add(eventData);
-                if ((int)eventData.Type == 2009)
+                if ((int)eventData.Type == (int)MELDARIACustomEventType.MELDARIA_TimedTerminalSequenceCommand)
                 {
                     hasRunTimedCommand = true;
                 }
@@ -89,14 +89,14 @@ namespace AldeTor
     [HarmonyPatch(typeof(EOSWardenEventManager), nameof(EOSWardenEventManager.AddEventDefinition))]
     internal static class MELDARIAEventLogRegistrationPatch
     {
-        private static void Postfix(bool __result, uint eventID, System.Action<GameData.WardenObjectiveEventData> definition)
+        private static void Postfix(bool __result, uint eventID, Action<WardenObjectiveEventData> definition)
         {
             // Every registration goes to the event log, whether it succeeded or not.
             MELDARIAEventLog.TrackRegistration(__result, eventID, definition);
         }
     }
 
-    [HarmonyPatch(typeof(EOSLogger), nameof(EOSLogger.Debug), new System.Type[] { typeof(string) })]
+    [HarmonyPatch(typeof(EOSLogger), nameof(EOSLogger.Debug), new Type[] { typeof(string) })]
     internal static class MELDARIAEventLogDebugPatch
     {
         private static bool Prefix(string str)
