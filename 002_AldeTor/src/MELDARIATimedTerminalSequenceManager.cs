@@ -77,13 +77,13 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
         if (!MELDARIANetworkEventProxy.EnsureHostExecution(MELDARIACustomEventType.MELDARIA_ToggleTimedTerminalSequence, eventData))
             return;
 
-        // The value stored in round is a runtime index, not a round. It is the index field of an
+        // The runtime index comes from the index field of an
         // action key such as "TTS:2:START:0" when the filter parses, otherwise eventData.Count.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.SetEnabled(eventData.Enabled);
     }
 
@@ -93,11 +93,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             return;
 
         // Same runtime-index rule as ToggleFromEvent.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.ResetCurrentRound();
     }
 
@@ -107,11 +107,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             return;
 
         // Same runtime-index rule as ToggleFromEvent.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.CompleteSequence();
     }
 
