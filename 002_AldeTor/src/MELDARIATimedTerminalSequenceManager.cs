@@ -2266,11 +2266,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
                 // remaining time. Example: TimePerRound 100 with 25 s left gives 75 / 100 = 0.75.
                 // If a timer extension pushes remaining above the configured length, the clamp
                 // holds the bar at 0 until remaining drops back below it.
-                var normalizedRemaining = Mathf.Clamp(duration - remaining, 0f, duration);
+                var elapsed = Mathf.Clamp(duration - remaining, 0f, duration);
 
                 hud.MessageVisible = true;
                 hud.MessageTimerVisible = true;
-                hud.SetMessageTimer(Mathf.Clamp01(normalizedRemaining / duration));
+                hud.SetMessageTimer(Mathf.Clamp01(elapsed / duration));
             }
             catch (Exception e)
             {
@@ -2306,8 +2306,8 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
                 hud.MessageTimerVisible = useTimer;
                 if (useTimer)
                 {
-                    var normalizedRemaining = Mathf.Clamp(duration - remaining, 0f, duration);
-                    hud.SetMessageTimer(Mathf.Clamp01(normalizedRemaining / duration));
+                    var elapsed = Mathf.Clamp(duration - remaining, 0f, duration);
+                    hud.SetMessageTimer(Mathf.Clamp01(elapsed / duration));
                 }
 
                 // SetMessage and the wrap suppression run only when the text changes, the caller
