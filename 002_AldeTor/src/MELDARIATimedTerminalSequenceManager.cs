@@ -1592,7 +1592,7 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             if (string.IsNullOrWhiteSpace(value))
                 return false;
 
-            // Keep the value detection link: MTFO TextDataBlock.persistentID and mods
+            // MTFO TextDataBlock.persistentID and mods
             // that write IDs as strings both enter through this parser.
             if (uint.TryParse(value, out textId) && textId != 0)
                 return true;
