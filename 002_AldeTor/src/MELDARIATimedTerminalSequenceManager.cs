@@ -77,13 +77,13 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
         if (!MELDARIANetworkEventProxy.EnsureHostExecution(MELDARIACustomEventType.MELDARIA_ToggleTimedTerminalSequence, eventData))
             return;
 
-        // The value stored in round is a runtime index, not a round. It is the index field of an
+        // The runtime index comes from the index field of an
         // action key such as "TTS:2:START:0" when the filter parses, otherwise eventData.Count.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.SetEnabled(eventData.Enabled);
     }
 
@@ -93,11 +93,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             return;
 
         // Same runtime-index rule as ToggleFromEvent.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.ResetCurrentRound();
     }
 
@@ -107,11 +107,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             return;
 
         // Same runtime-index rule as ToggleFromEvent.
-        var round = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
+        var index = TryParseActionKey(eventData.WorldEventObjectFilter, out var runtimeIndex, out _, out _)
             ? runtimeIndex
             : eventData.Count;
 
-        if (TryGetRuntime(round, out var runtime))
+        if (TryGetRuntime(index, out var runtime))
             runtime.CompleteSequence();
     }
 
@@ -1592,7 +1592,7 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
             if (string.IsNullOrWhiteSpace(value))
                 return false;
 
-            // Keep the value detection link: MTFO TextDataBlock.persistentID and mods
+            // MTFO TextDataBlock.persistentID and mods
             // that write IDs as strings both enter through this parser.
             if (uint.TryParse(value, out textId) && textId != 0)
                 return true;
@@ -2266,11 +2266,11 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
                 // remaining time. Example: TimePerRound 100 with 25 s left gives 75 / 100 = 0.75.
                 // If a timer extension pushes remaining above the configured length, the clamp
                 // holds the bar at 0 until remaining drops back below it.
-                var normalizedRemaining = Mathf.Clamp(duration - remaining, 0f, duration);
+                var elapsed = Mathf.Clamp(duration - remaining, 0f, duration);
 
                 hud.MessageVisible = true;
                 hud.MessageTimerVisible = true;
-                hud.SetMessageTimer(Mathf.Clamp01(normalizedRemaining / duration));
+                hud.SetMessageTimer(Mathf.Clamp01(elapsed / duration));
             }
             catch (Exception e)
             {
@@ -2306,8 +2306,8 @@ internal sealed partial class MELDARIATimedTerminalSequenceManager
                 hud.MessageTimerVisible = useTimer;
                 if (useTimer)
                 {
-                    var normalizedRemaining = Mathf.Clamp(duration - remaining, 0f, duration);
-                    hud.SetMessageTimer(Mathf.Clamp01(normalizedRemaining / duration));
+                    var elapsed = Mathf.Clamp(duration - remaining, 0f, duration);
+                    hud.SetMessageTimer(Mathf.Clamp01(elapsed / duration));
                 }
 
                 // SetMessage and the wrap suppression run only when the text changes, the caller
