@@ -81,7 +81,7 @@ internal sealed class MELDARIALaserRoomManager
     /// </summary>
     private readonly Dictionary<string, CachedLaserRoomDefinitionFile> _definitionCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<int, bool> _desiredEnabledStates = new();
-    private readonly string _definitionPath = MELDARIAConfigPaths.GetFeaturePath("LaserRoom");
+    private readonly string _definitionPath = MELDARIAConfigPaths.GetFeaturePath(DefinitionFolderName);
 
     private LiveEditListener? _liveEditListener;
     private MELDARIALaserRoomBuildDriver? _buildDriver;
