@@ -48,7 +48,7 @@ internal static class MELDARIALaserDamageProtection
             // For example, a revive at Time.time 100 gives immunity while the time is below 102.
             RevivedLaserImmunityUntil[player.GetInstanceID()] = Time.time + RevivedLaserImmunityDuration;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             MELDARIARuntime.LogThrottled("LaserRoom revive immunity failed: " + ex.GetType().Name + ": " + ex.Message);
         }

@@ -400,17 +400,17 @@ internal sealed class MELDARIALaserRoomComponent : MonoBehaviour
     /// The collider may sit on a child object, so parents are searched too; any exception counts as
     /// not a player.
     /// </summary>
-    private static Player.PlayerAgent? ResolvePlayer(Collider collider)
+    private static PlayerAgent? ResolvePlayer(Collider collider)
     {
         try
         {
-            var player = collider.GetComponent<Player.PlayerAgent>();
+            var player = collider.GetComponent<PlayerAgent>();
             if (player != null)
             {
                 return player;
             }
 
-            return collider.GetComponentInParent<Player.PlayerAgent>();
+            return collider.GetComponentInParent<PlayerAgent>();
         }
         catch
         {
@@ -438,7 +438,7 @@ internal sealed class MELDARIALaserRoomComponent : MonoBehaviour
 
         // A non-positive speed falls back to 1.
         _movementSpeed = definition.MovingSpeedMulti > 0f ? definition.MovingSpeedMulti : 1f;
-        _isMovable = string.Equals(definition.SensorType, "MOVABLE", System.StringComparison.OrdinalIgnoreCase);
+        _isMovable = string.Equals(definition.SensorType, "MOVABLE", StringComparison.OrdinalIgnoreCase);
         var movingPositions = GetMovingPosition(definition, Sensor);
         if (!_isMovable || movingPositions.Count < 1)
         {
@@ -528,7 +528,7 @@ internal sealed class MELDARIALaserRoomComponent : MonoBehaviour
     /// When health reads 1.01 or less after the hit, the same amount is also passed to
     /// OnIncomingDamage.
     /// </summary>
-    private static void ApplySmoothDamage(Player.PlayerAgent player, float damage)
+    private static void ApplySmoothDamage(PlayerAgent player, float damage)
     {
         if (damage <= 0f || player.Damage == null)
         {

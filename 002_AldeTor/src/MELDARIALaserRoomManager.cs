@@ -40,7 +40,7 @@ internal sealed class MELDARIALaserRoomManager
             SensorIndex = sensorIndex;
             // Ids are allotted here, when the item is queued. Items that a later Clear drops still
             // use up their ids.
-            ReplicatorId = global::ExtraObjectiveSetup.EOSNetworking.AllotReplicatorID();
+            ReplicatorId = EOSNetworking.AllotReplicatorID();
         }
     }
 

@@ -9,8 +9,8 @@ namespace AldeTor
     /// </summary>
     internal sealed class MELDARIAVisualObjectPool
     {
-        private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Stack<GameObject>> _pool = new(StringComparer.OrdinalIgnoreCase);
-        private readonly System.Collections.Generic.Dictionary<int, string> _borrowedKeys = new();
+        private readonly Dictionary<string, Stack<GameObject>> _pool = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<int, string> _borrowedKeys = new();
 
         public static MELDARIAVisualObjectPool Current { get; } = new();
 
@@ -21,7 +21,7 @@ namespace AldeTor
         internal GameObject Rent(string key, GameObject template, string owner)
         {
             GameObject instance = null;
-            if (_pool.TryGetValue(key, out System.Collections.Generic.Stack<GameObject> stack))
+            if (_pool.TryGetValue(key, out Stack<GameObject> stack))
             {
                 // Skips pooled entries Unity has destroyed in the meantime, since destroyed
                 // objects compare equal to null.
@@ -65,9 +65,9 @@ namespace AldeTor
             // Detached from its parent so the pooled object is not destroyed along with its former
             // parent.
             go.transform.SetParent(null, false);
-            if (!_pool.TryGetValue(key, out System.Collections.Generic.Stack<GameObject> stack))
+            if (!_pool.TryGetValue(key, out Stack<GameObject> stack))
             {
-                stack = new System.Collections.Generic.Stack<GameObject>();
+                stack = new Stack<GameObject>();
                 _pool[key] = stack;
             }
 
@@ -77,7 +77,7 @@ namespace AldeTor
         internal void Clear()
         {
             var destroyed = 0;
-            foreach (System.Collections.Generic.Stack<GameObject> stack in _pool.Values)
+            foreach (Stack<GameObject> stack in _pool.Values)
             {
                 while (stack.Count > 0)
                 {
