@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using AldeTor;
 using UnityEngine;
 
 using Object = UnityEngine.Object;	

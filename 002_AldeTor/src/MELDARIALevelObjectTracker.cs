@@ -1,9 +1,6 @@
 using BepInEx.Logging;
 using Il2CppInterop.Runtime.Injection;
-using AldeTor;
 using UnityEngine;
-
-#nullable enable
 
 namespace AldeTor;
 
