@@ -450,9 +450,9 @@ internal sealed class MELDARIALaserRoomManager
             return false;
         }
 
-        GameObject obj = new($"MELDARIA_LaserRoom_{def.Count}_{sensorIndex}");
-        MELDARIALevelObjectTracker.Current.Track(obj, DefinitionFolderName);
-        MELDARIALaserRoomComponent component = obj.AddComponent<MELDARIALaserRoomComponent>();
+        GameObject laserObject = new($"MELDARIA_LaserRoom_{def.Count}_{sensorIndex}");
+        MELDARIALevelObjectTracker.Current.Track(laserObject, DefinitionFolderName);
+        MELDARIALaserRoomComponent component = laserObject.AddComponent<MELDARIALaserRoomComponent>();
         component.Definition = def;
         component.Sensor = sensor;
         component.Setup(replicatorId);
