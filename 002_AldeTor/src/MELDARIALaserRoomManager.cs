@@ -40,7 +40,7 @@ internal sealed class MELDARIALaserRoomManager
             SensorIndex = sensorIndex;
             // Ids are allotted here, when the item is queued. Items that a later Clear drops still
             // use up their ids.
-            ReplicatorId = global::ExtraObjectiveSetup.EOSNetworking.AllotReplicatorID();
+            ReplicatorId = EOSNetworking.AllotReplicatorID();
         }
     }
 
@@ -81,7 +81,7 @@ internal sealed class MELDARIALaserRoomManager
     /// </summary>
     private readonly Dictionary<string, CachedLaserRoomDefinitionFile> _definitionCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<int, bool> _desiredEnabledStates = new();
-    private readonly string _definitionPath = MELDARIAConfigPaths.GetFeaturePath("LaserRoom");
+    private readonly string _definitionPath = MELDARIAConfigPaths.GetFeaturePath(DefinitionFolderName);
 
     private LiveEditListener? _liveEditListener;
     private MELDARIALaserRoomBuildDriver? _buildDriver;
@@ -450,9 +450,9 @@ internal sealed class MELDARIALaserRoomManager
             return false;
         }
 
-        GameObject obj = new($"MELDARIA_LaserRoom_{def.Count}_{sensorIndex}");
-        MELDARIALevelObjectTracker.Current.Track(obj, DefinitionFolderName);
-        MELDARIALaserRoomComponent component = obj.AddComponent<MELDARIALaserRoomComponent>();
+        GameObject laserObject = new($"MELDARIA_LaserRoom_{def.Count}_{sensorIndex}");
+        MELDARIALevelObjectTracker.Current.Track(laserObject, DefinitionFolderName);
+        MELDARIALaserRoomComponent component = laserObject.AddComponent<MELDARIALaserRoomComponent>();
         component.Definition = def;
         component.Sensor = sensor;
         component.Setup(replicatorId);
