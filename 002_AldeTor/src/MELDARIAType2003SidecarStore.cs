@@ -418,7 +418,6 @@ internal static class MELDARIAType2003SidecarStore
 
                 if (jv.TryGetValue<string>(out string s))
                     return string.Equals(s, "2003", StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(s, "MELDARIA_CheckPocketItemCarrierInScope", StringComparison.OrdinalIgnoreCase)
                         || string.Equals(s, "MELDARIA_CheckPocketItemCarrierInScope", StringComparison.OrdinalIgnoreCase);
             }
         }
