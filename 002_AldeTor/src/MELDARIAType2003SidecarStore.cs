@@ -462,8 +462,7 @@ internal static class MELDARIAType2003SidecarStore
         {
             // Cleared in finally, so a throwing deserialize cannot leave Capture switched off.
             _isDeserializingSidecarEvents = true;
-            List<WardenObjectiveEventData> events = EOSJson.Deserialize<List<WardenObjectiveEventData>>(json) ?? new List<WardenObjectiveEventData>();
-            return events;
+            return EOSJson.Deserialize<List<WardenObjectiveEventData>>(json) ?? new List<WardenObjectiveEventData>();
         }
         catch (Exception ex)
         {
