@@ -238,7 +238,7 @@ internal static class MELDARIAPocketItemCarrierEvents
             int index = 0;
             foreach (LG_Area? zoneArea in zone.m_areas)
             {
-                if (zoneArea != null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)zoneArea).Pointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)area).Pointer)
+                if (zoneArea != null && zoneArea.Pointer == area.Pointer)
                 {
                     return index;
                 }
