@@ -23,7 +23,7 @@ internal static class MELDARIAPocketItemCarrierEvents
             return;
         }
 
-        System.Collections.Generic.List<PlayerAgent> players = ResolvePlayers(eventData, data);
+        List<PlayerAgent> players = ResolvePlayers(eventData, data);
         bool anyCarrier = false;
         // An unknown index or a blank tag leaves anyCarrier false, so a RequireAnyCarrier=false
         // condition still passes.
@@ -57,7 +57,7 @@ internal static class MELDARIAPocketItemCarrierEvents
     /// then the event's own zone fields, then every living player. Each unset explicit field takes
     /// the event's value.
     /// </summary>
-    private static System.Collections.Generic.List<PlayerAgent> ResolvePlayers(WardenObjectiveEventData eventData, MELDARIAType2003EventData data)
+    private static List<PlayerAgent> ResolvePlayers(WardenObjectiveEventData eventData, MELDARIAType2003EventData data)
     {
         if (data.HasExplicitScope)
         {
@@ -73,7 +73,7 @@ internal static class MELDARIAPocketItemCarrierEvents
         {
             // An empty result from the trigger scope, such as nobody inside the collider, falls
             // through to the next source instead of being returned.
-            System.Collections.Generic.List<PlayerAgent> contextual = ResolvePlayersFromContext(context);
+            List<PlayerAgent> contextual = ResolvePlayersFromContext(context);
             if (contextual.Count > 0)
             {
                 return contextual;
@@ -90,11 +90,11 @@ internal static class MELDARIAPocketItemCarrierEvents
         return GetAllPlayers();
     }
 
-    private static System.Collections.Generic.List<PlayerAgent> ResolvePlayersFromContext(MELDARIAType2003TriggerScope context)
+    private static List<PlayerAgent> ResolvePlayersFromContext(MELDARIAType2003TriggerScope context)
     {
         if (context.Collider != null)
         {
-            System.Collections.Generic.List<PlayerAgent> inside = new();
+            List<PlayerAgent> inside = new();
             foreach (PlayerAgent? player in PlayerManager.PlayerAgentsInLevel)
             {
                 if (player == null || !player.Alive)
@@ -128,7 +128,7 @@ internal static class MELDARIAPocketItemCarrierEvents
             // Squared distances are compared. Radius 3 gives 9, so a player 2.5 away (6.25)
             // counts.
             float radiusSqr = context.Radius * context.Radius;
-            System.Collections.Generic.List<PlayerAgent> inside = new();
+            List<PlayerAgent> inside = new();
             foreach (PlayerAgent? player in PlayerManager.PlayerAgentsInLevel)
             {
                 if (player == null || !player.Alive)
@@ -165,9 +165,9 @@ internal static class MELDARIAPocketItemCarrierEvents
             || eventData.DimensionIndex != eDimensionIndex.Reality;
     }
 
-    private static System.Collections.Generic.List<PlayerAgent> GetAllPlayers()
+    private static List<PlayerAgent> GetAllPlayers()
     {
-        System.Collections.Generic.List<PlayerAgent> players = new();
+        List<PlayerAgent> players = new();
         foreach (PlayerAgent? player in PlayerManager.PlayerAgentsInLevel)
         {
             if (player != null && player.Alive)
@@ -183,9 +183,9 @@ internal static class MELDARIAPocketItemCarrierEvents
     /// Keeps living players whose course node matches the layer, dimension and local zone, and also
     /// the area index when hasArea is set. Any exception while reading node data drops that player.
     /// </summary>
-    private static System.Collections.Generic.List<PlayerAgent> GetPlayersInZoneArea(eDimensionIndex dim, LG_LayerType layer, eLocalZoneIndex zone, bool hasArea, int areaIndex)
+    private static List<PlayerAgent> GetPlayersInZoneArea(eDimensionIndex dim, LG_LayerType layer, eLocalZoneIndex zone, bool hasArea, int areaIndex)
     {
-        System.Collections.Generic.List<PlayerAgent> players = new();
+        List<PlayerAgent> players = new();
         foreach (PlayerAgent? player in PlayerManager.PlayerAgentsInLevel)
         {
             if (player == null || !player.Alive || player.CourseNode is null)

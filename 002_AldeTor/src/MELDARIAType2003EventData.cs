@@ -10,7 +10,7 @@ namespace AldeTor
 {
     internal sealed class MELDARIAType2003EventData
     {
-        internal List<GameData.WardenObjectiveEventData> Events { get; set; } = new List<GameData.WardenObjectiveEventData>();
+        internal List<WardenObjectiveEventData> Events { get; set; } = new List<WardenObjectiveEventData>();
         internal int TargetItemIndex { get; set; }
         internal bool HasLayer { get; set; }
         internal bool HasDimensionIndex { get; set; }
