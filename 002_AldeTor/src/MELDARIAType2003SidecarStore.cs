@@ -300,7 +300,7 @@ internal static class MELDARIAType2003SidecarStore
 
         foreach (WardenObjectiveEventData e in liveEvents)
         {
-            if ((int)e.Type != 2003)
+            if ((int)e.Type != (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope)
             {
                 continue;
             }
@@ -414,7 +414,7 @@ internal static class MELDARIAType2003SidecarStore
             if (typeNode is JsonValue jv)
             {
                 if (jv.TryGetValue<int>(out int i))
-                    return i == 2003;
+                    return i == (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope;
 
                 if (jv.TryGetValue<string>(out string s))
                     return string.Equals(s, "2003", StringComparison.OrdinalIgnoreCase)
@@ -499,7 +499,7 @@ internal static class MELDARIAType2003SidecarStore
 
         if (obj is WardenObjectiveEventData direct)
         {
-            if ((int)direct.Type == 2003)
+            if ((int)direct.Type == (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope)
             {
                 output.Add(direct);
             }

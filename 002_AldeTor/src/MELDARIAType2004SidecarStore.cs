@@ -243,7 +243,7 @@ internal static class MELDARIAType2004SidecarStore
         CollectEvents(result, vanillaEvents, new HashSet<object>(ReferenceEqualityComparer.Instance), 0);
 
         var type2004Events = vanillaEvents
-            .Where(static e => e != null && (int)e.Type == 2004)
+            .Where(static e => e != null && (int)e.Type == (int)MELDARIACustomEventType.MELDARIA_AddPlayersToDeathEventGroup)
             .ToList();
 
         if (type2004Events.Count == 0)
@@ -470,7 +470,7 @@ internal static class MELDARIAType2004SidecarStore
             return false;
 
         if (typeValue.TryGetValue<int>(out var typeInt))
-            return typeInt == 2004;
+            return typeInt == (int)MELDARIACustomEventType.MELDARIA_AddPlayersToDeathEventGroup;
 
         if (typeValue.TryGetValue<string>(out var typeString))
         {
