@@ -300,7 +300,7 @@ internal static class MELDARIAType2003SidecarStore
 
         foreach (WardenObjectiveEventData e in liveEvents)
         {
-            if ((int)e.Type != 2003)
+            if ((int)e.Type != (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope)
             {
                 continue;
             }
@@ -414,11 +414,10 @@ internal static class MELDARIAType2003SidecarStore
             if (typeNode is JsonValue jv)
             {
                 if (jv.TryGetValue<int>(out int i))
-                    return i == 2003;
+                    return i == (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope;
 
                 if (jv.TryGetValue<string>(out string s))
                     return string.Equals(s, "2003", StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(s, "MELDARIA_CheckPocketItemCarrierInScope", StringComparison.OrdinalIgnoreCase)
                         || string.Equals(s, "MELDARIA_CheckPocketItemCarrierInScope", StringComparison.OrdinalIgnoreCase);
             }
         }
@@ -463,8 +462,7 @@ internal static class MELDARIAType2003SidecarStore
         {
             // Cleared in finally, so a throwing deserialize cannot leave Capture switched off.
             _isDeserializingSidecarEvents = true;
-            List<WardenObjectiveEventData> events = EOSJson.Deserialize<List<WardenObjectiveEventData>>(json) ?? new List<WardenObjectiveEventData>();
-            return events;
+            return EOSJson.Deserialize<List<WardenObjectiveEventData>>(json) ?? new List<WardenObjectiveEventData>();
         }
         catch (Exception ex)
         {
@@ -501,7 +499,7 @@ internal static class MELDARIAType2003SidecarStore
 
         if (obj is WardenObjectiveEventData direct)
         {
-            if ((int)direct.Type == 2003)
+            if ((int)direct.Type == (int)MELDARIACustomEventType.MELDARIA_CheckPocketItemCarrierInScope)
             {
                 output.Add(direct);
             }
