@@ -271,9 +271,9 @@ internal sealed class TONativeMapObjectSession : IDisposable
                 ApplyParts(staged, entry.Parts);
                 // Any BehaviourMode other than KeepAll, including null, disables every behaviour
                 // on the whole-prefab copy.
-                foreach (var mode in staged.GetComponentsInChildren<Behaviour>(true))
+                foreach (var behaviour in staged.GetComponentsInChildren<Behaviour>(true))
                     if (!string.Equals(entry.BehaviourMode, "KeepAll", StringComparison.OrdinalIgnoreCase))
-                        mode.enabled = false;
+                        behaviour.enabled = false;
             }
             ConfigurePhysics(staged, entry);
             // Reparented before placement. Position and rotation are world values; scale is local
@@ -388,8 +388,8 @@ internal sealed class TONativeMapObjectSession : IDisposable
                 continue;
             // Destroy takes effect at the end of the frame, so behaviours and rigidbodies are made
             // inert first.
-            if (component.TryCast<Behaviour>() is Behaviour mode)
-                mode.enabled = false;
+            if (component.TryCast<Behaviour>() is Behaviour behaviour)
+                behaviour.enabled = false;
             if (component.TryCast<Rigidbody>() is Rigidbody body)
             {
                 body.isKinematic = true;

@@ -44,8 +44,8 @@ internal static class TONativeMapObjectValidation
                 // For example, "A/B/C" needs exactly three indices.
                 if (entry.SourceChildIndices.Count != entry.SourceChildPath!.Split('/').Length)
                     return key + ": SourceChildIndices must match path depth";
-                foreach (var index2 in entry.SourceChildIndices)
-                    if (index2 < 0)
+                foreach (var childIndex in entry.SourceChildIndices)
+                    if (childIndex < 0)
                         return key + ": SourceChildIndices cannot be negative";
             }
             // A null CollisionMode matches neither value, so the field is required.
