@@ -18,7 +18,7 @@ internal class Patch_FixScoutFreeze
     // Target 이 파괴/제거되는등 null 이 된 상태에서 이런 문제가 발생하였고, null exception 을 throw 하지 않도록 변경했다.
     [HarmonyPrefix]
     [HarmonyPatch(typeof(ES_ScoutScream), nameof(ES_ScoutScream.CommonUpdate))]
-    static bool Prefix_Debug(ES_ScoutScream __instance)
+    static bool Pre_CommonUpdate(ES_ScoutScream __instance)
     {
         // While Target is null, the original CommonUpdate is skipped for that frame. It resumes
         // once a target exists again.
