@@ -30,7 +30,7 @@ namespace AldeTor.MELDARIAPort.Utils
             for (var i = 0; i < go.transform.childCount; i++)
             {
                 var childGo = go.transform.GetChild(i).gameObject;
-                var foundChild = null as GameObject;
+                GameObject? foundChild = null;
                 if (recursiveSearch)
                 {
                     // The recursive call leaves recursiveSearch at its default of true, so each
