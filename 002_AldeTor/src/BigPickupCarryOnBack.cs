@@ -230,7 +230,7 @@ internal sealed class MELDARIABigPickupCarryOnBackManager
 
 		try
 		{
-			MELDARIABigPickupCarryOnBackConfig? config = System.Text.Json.JsonSerializer.Deserialize<MELDARIABigPickupCarryOnBackConfig>(File.ReadAllText(file), SerializerOptions);
+			MELDARIABigPickupCarryOnBackConfig? config = JsonSerializer.Deserialize<MELDARIABigPickupCarryOnBackConfig>(File.ReadAllText(file), SerializerOptions);
 			if (config == null || !MELDARIATimedTerminalSequenceManager.TryResolveMainLevelLayoutForExternalConfig(config.MainLevelLayout, out layoutId, out string? source))
 			{
 				MELDARIARuntime.Log?.LogError($"BigPickupCarryOnBack config '{file}' has an invalid MainLevelLayout.");
