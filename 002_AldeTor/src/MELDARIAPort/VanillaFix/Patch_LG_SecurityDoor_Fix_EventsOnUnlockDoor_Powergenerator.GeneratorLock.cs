@@ -24,6 +24,5 @@ internal partial class Patch_LG_SecurityDoor_Fix_EventsOnUnlockDoor_Powergenerat
                 WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(__instance.LinkedToZoneData.EventsOnUnlockDoor, eWardenObjectiveEventTrigger.None);
             }
         }
-        return;
     }
 }
