@@ -103,7 +103,7 @@ namespace AldeTor
                 {
                     // Slots 0 to 2 read entries 1 to 3 and the melee slot reads entry 10. The
                     // fallback at capture time indexes by the slot's enum value instead.
-                    _beforeDrop[i] = GearManager.Current?.m_lastEquippedGearPerSlot[(int)(i == 3 ? 10 : i + 1)];
+                    _beforeDrop[i] = GearManager.Current?.m_lastEquippedGearPerSlot[i == 3 ? 10 : i + 1];
                 }
                 catch (Exception e)
                 {
@@ -327,7 +327,7 @@ namespace AldeTor
                 if (gear == null)
                 {
                     // Selected gear is the last resort.
-                    try { gear = GearManager.Current?.m_lastEquippedGearPerSlot[(int)(byte)GearSlots[i]]; }
+                    try { gear = GearManager.Current?.m_lastEquippedGearPerSlot[(int)GearSlots[i]]; }
                     catch (Exception e) { MELDARIARuntime.Log?.LogWarning($"Loadout drop-in selection unavailable for {GearSlots[i]}: {e.Message}"); }
                 }
                 // A single missing slot abandons the whole capture and leaves _hasLocal false, so
