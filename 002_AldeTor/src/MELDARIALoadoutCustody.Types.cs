@@ -188,7 +188,7 @@ namespace AldeTor
         /// </summary>
         private static void BindCoroutine(object[] __args, ref System.Collections.IEnumerator __result) {
             if (!SNet.IsMaster || !_current.Active || _current.PlayerLookup == 0 || __result == null || __args.Length == 0
-                || __args[0] is not GameData.WardenObjectiveEventData data || (int)data.Type != 2015) return;
+                || __args[0] is not GameData.WardenObjectiveEventData data || (int)data.Type != (int)MELDARIACustomEventType.MELDARIA_EnableLoadoutReturnTrigger) return;
             __result = new BoundCoroutine(__result, _current);
         }
 
@@ -201,7 +201,7 @@ namespace AldeTor
                 ulong sender = (ulong)__args[0];
                 int slot = (int)_slotField.GetValue(__args[1]);
                 byte stage = (byte)_stageField.GetValue(__args[1]);
-                if (slot < 0 || slot >= 4) return;
+                if (slot < 0 || slot >= MELDARIALimits.MaxPlayers) return;
                 var players = PlayerManager.PlayerAgentsInLevel;
                 if (players == null || slot >= players.Count) return;
                 var player = players[slot];
@@ -249,7 +249,7 @@ namespace AldeTor
         /// be the host.
         /// </summary>
         internal static bool IsAuthorized(ulong sender, ulong owner, ulong host, bool ownerIsLocal, int slot, byte stage)
-            => stage == 1 && slot >= 0 && slot < 4 && owner != 0 && (sender != 0
+            => stage == 1 && slot >= 0 && slot < MELDARIALimits.MaxPlayers && owner != 0 && (sender != 0
                 ? !ownerIsLocal && owner == sender
                 : ownerIsLocal && owner == host);
     }

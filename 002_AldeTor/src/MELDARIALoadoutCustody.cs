@@ -59,7 +59,7 @@ namespace AldeTor
             new Dictionary<InventorySlot, PlayerBackpack.delBackpackItemCallback>();
         private static Dictionary<ulong, byte> _checkpointHostReturned = new Dictionary<ulong, byte>();
         private static HashSet<int> _checkpointArmed = new HashSet<int>();
-        private static GearIDRange[] _beforeDrop = new GearIDRange[4];
+        private static GearIDRange[] _beforeDrop = new GearIDRange[GearSlots.Length];
 
         internal static void Init()
         {
@@ -832,7 +832,7 @@ namespace AldeTor
         private static void Clear()
         {
             _ready = false; _definition = null; _activeConfigFolder = string.Empty; _hasLocal = false; _watchEpoch++; _watchingGear = 0; CreationCallbacks.Clear(); _pendingAmmo = 0; _pendingGearSync = 0; _announcedGear = 0; _pendingWield = false;
-            HostSnapshots.Clear(); PendingReturns.Clear(); PendingAcknowledgements.Clear(); _pendingLocalReturn = 0; _returnEpoch++; _beforeDrop = new GearIDRange[4];
+            HostSnapshots.Clear(); PendingReturns.Clear(); PendingAcknowledgements.Clear(); _pendingLocalReturn = 0; _returnEpoch++; _beforeDrop = new GearIDRange[GearSlots.Length];
             foreach (var trigger in Triggers.Values) if (trigger != null) UnityEngine.Object.Destroy(trigger.gameObject);
             Triggers.Clear();
         }
