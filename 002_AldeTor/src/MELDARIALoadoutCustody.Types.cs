@@ -125,7 +125,7 @@ namespace AldeTor
     }
 
     internal static class MELDARIALoadoutHudBridge {
-        private static readonly HarmonyLib.Harmony Patch = new("meldaria.brinodor.loadout.hud");
+        private static readonly HarmonyLib.Harmony Harmony = new("meldaria.brinodor.loadout.hud");
         private static FieldInfo _slotField, _stageField;
         private static bool _attached, _coroutineAttached;
         /// <summary>
@@ -156,7 +156,7 @@ namespace AldeTor
             }
             try {
                 if (!_attached) {
-                    Patch.Patch(method,
+                    Harmony.Patch(method,
                         prefix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BeginRequest)),
                         postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(EndRequest)),
                         finalizer: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(FinishRequest)));
@@ -174,7 +174,7 @@ namespace AldeTor
                 MELDARIARuntime.Log?.LogError("Loadout custody: EOS event coroutine unavailable; delayed HUD Type 2015 cannot identify its player."); return;
             }
             try {
-                Patch.Patch(handler, postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BindCoroutine)));
+                Harmony.Patch(handler, postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BindCoroutine)));
                 _coroutineAttached = true;
             } catch (Exception exception) {
                 MELDARIARuntime.Log?.LogError($"Loadout custody: EOS coroutine hook failed: {exception}");
