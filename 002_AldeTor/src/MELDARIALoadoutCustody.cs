@@ -59,7 +59,7 @@ namespace AldeTor
             new Dictionary<InventorySlot, PlayerBackpack.delBackpackItemCallback>();
         private static Dictionary<ulong, byte> _checkpointHostReturned = new Dictionary<ulong, byte>();
         private static HashSet<int> _checkpointArmed = new HashSet<int>();
-        private static GearIDRange[] _beforeDrop = new GearIDRange[4];
+        private static GearIDRange[] _beforeDrop = new GearIDRange[GearSlots.Length];
 
         internal static void Init()
         {
@@ -103,7 +103,7 @@ namespace AldeTor
                 {
                     // Slots 0 to 2 read entries 1 to 3 and the melee slot reads entry 10. The
                     // fallback at capture time indexes by the slot's enum value instead.
-                    _beforeDrop[i] = GearManager.Current?.m_lastEquippedGearPerSlot[(int)(i == 3 ? 10 : i + 1)];
+                    _beforeDrop[i] = GearManager.Current?.m_lastEquippedGearPerSlot[i == 3 ? 10 : i + 1];
                 }
                 catch (Exception e)
                 {
@@ -327,7 +327,7 @@ namespace AldeTor
                 if (gear == null)
                 {
                     // Selected gear is the last resort.
-                    try { gear = GearManager.Current?.m_lastEquippedGearPerSlot[(int)(byte)GearSlots[i]]; }
+                    try { gear = GearManager.Current?.m_lastEquippedGearPerSlot[(int)GearSlots[i]]; }
                     catch (Exception e) { MELDARIARuntime.Log?.LogWarning($"Loadout drop-in selection unavailable for {GearSlots[i]}: {e.Message}"); }
                 }
                 // A single missing slot abandons the whole capture and leaves _hasLocal false, so
@@ -832,7 +832,7 @@ namespace AldeTor
         private static void Clear()
         {
             _ready = false; _definition = null; _activeConfigFolder = string.Empty; _hasLocal = false; _watchEpoch++; _watchingGear = 0; CreationCallbacks.Clear(); _pendingAmmo = 0; _pendingGearSync = 0; _announcedGear = 0; _pendingWield = false;
-            HostSnapshots.Clear(); PendingReturns.Clear(); PendingAcknowledgements.Clear(); _pendingLocalReturn = 0; _returnEpoch++; _beforeDrop = new GearIDRange[4];
+            HostSnapshots.Clear(); PendingReturns.Clear(); PendingAcknowledgements.Clear(); _pendingLocalReturn = 0; _returnEpoch++; _beforeDrop = new GearIDRange[GearSlots.Length];
             foreach (var trigger in Triggers.Values) if (trigger != null) UnityEngine.Object.Destroy(trigger.gameObject);
             Triggers.Clear();
         }

@@ -125,7 +125,7 @@ namespace AldeTor
     }
 
     internal static class MELDARIALoadoutHudBridge {
-        private static readonly HarmonyLib.Harmony Patch = new("meldaria.brinodor.loadout.hud");
+        private static readonly HarmonyLib.Harmony Harmony = new("meldaria.brinodor.loadout.hud");
         private static FieldInfo _slotField, _stageField;
         private static bool _attached, _coroutineAttached;
         /// <summary>
@@ -156,7 +156,7 @@ namespace AldeTor
             }
             try {
                 if (!_attached) {
-                    Patch.Patch(method,
+                    Harmony.Patch(method,
                         prefix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BeginRequest)),
                         postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(EndRequest)),
                         finalizer: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(FinishRequest)));
@@ -174,7 +174,7 @@ namespace AldeTor
                 MELDARIARuntime.Log?.LogError("Loadout custody: EOS event coroutine unavailable; delayed HUD Type 2015 cannot identify its player."); return;
             }
             try {
-                Patch.Patch(handler, postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BindCoroutine)));
+                Harmony.Patch(handler, postfix: new HarmonyLib.HarmonyMethod(typeof(MELDARIALoadoutHudBridge), nameof(BindCoroutine)));
                 _coroutineAttached = true;
             } catch (Exception exception) {
                 MELDARIARuntime.Log?.LogError($"Loadout custody: EOS coroutine hook failed: {exception}");
@@ -188,7 +188,7 @@ namespace AldeTor
         /// </summary>
         private static void BindCoroutine(object[] __args, ref System.Collections.IEnumerator __result) {
             if (!SNet.IsMaster || !_current.Active || _current.PlayerLookup == 0 || __result == null || __args.Length == 0
-                || __args[0] is not GameData.WardenObjectiveEventData data || (int)data.Type != 2015) return;
+                || __args[0] is not GameData.WardenObjectiveEventData data || (int)data.Type != (int)MELDARIACustomEventType.MELDARIA_EnableLoadoutReturnTrigger) return;
             __result = new BoundCoroutine(__result, _current);
         }
 
@@ -201,7 +201,7 @@ namespace AldeTor
                 ulong sender = (ulong)__args[0];
                 int slot = (int)_slotField.GetValue(__args[1]);
                 byte stage = (byte)_stageField.GetValue(__args[1]);
-                if (slot < 0 || slot >= 4) return;
+                if (slot < 0 || slot >= MELDARIALimits.MaxPlayers) return;
                 var players = PlayerManager.PlayerAgentsInLevel;
                 if (players == null || slot >= players.Count) return;
                 var player = players[slot];
@@ -249,7 +249,7 @@ namespace AldeTor
         /// be the host.
         /// </summary>
         internal static bool IsAuthorized(ulong sender, ulong owner, ulong host, bool ownerIsLocal, int slot, byte stage)
-            => stage == 1 && slot >= 0 && slot < 4 && owner != 0 && (sender != 0
+            => stage == 1 && slot >= 0 && slot < MELDARIALimits.MaxPlayers && owner != 0 && (sender != 0
                 ? !ownerIsLocal && owner == sender
                 : ownerIsLocal && owner == host);
     }
