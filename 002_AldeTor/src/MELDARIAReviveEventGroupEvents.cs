@@ -161,8 +161,8 @@ internal sealed class MELDARIAReviveEventGroup
     internal readonly MELDARIAReviveGroupState State;
     internal MELDARIAReviveDefinitionId DefinitionId;
     internal List<WardenObjectiveEventData> Events = new();
-    internal readonly PlayerAgent?[] Players = new PlayerAgent?[4];
-    internal readonly string?[] LastCallbackResults = new string?[4];
+    internal readonly PlayerAgent?[] Players = new PlayerAgent?[MELDARIALimits.MaxPlayers];
+    internal readonly string?[] LastCallbackResults = new string?[MELDARIALimits.MaxPlayers];
 
     internal MELDARIAReviveEventGroup(bool requireAllAlive)
     {

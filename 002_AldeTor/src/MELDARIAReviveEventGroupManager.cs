@@ -66,13 +66,13 @@ internal sealed class MELDARIAReviveEventGroupManager
         foreach (var player in players)
         {
             var slot = player.PlayerSlotIndex;
-            if (slot >= 0 && slot < 4)
+            if (slot >= 0 && slot < MELDARIALimits.MaxPlayers)
             {
                 group.Players[slot] = player;
             }
         }
 
-        for (var slot = 0; slot < 4; slot++)
+        for (var slot = 0; slot < MELDARIALimits.MaxPlayers; slot++)
         {
             var player = group.Players[slot];
             if (player != null)
@@ -95,7 +95,7 @@ internal sealed class MELDARIAReviveEventGroupManager
         Array.Clear(group.LastCallbackResults, 0, group.LastCallbackResults.Length);
         _hasEnabledGroups = true;
         MELDARIARuntime.Log?.LogMessage($"MELDARIA revive registered: Type={eventType}, Count={groupIndex}, Selected={players.Count}, MembersMask={group.State.MembersMask}, DownMask={group.State.DownMask}, Events={group.Events.Count}, Enabled={group.State.Enabled}.");
-        for (var slot = 0; slot < 4; slot++)
+        for (var slot = 0; slot < MELDARIALimits.MaxPlayers; slot++)
         {
             var player = group.Players[slot];
             if (player != null)

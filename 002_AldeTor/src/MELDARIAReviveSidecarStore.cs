@@ -45,13 +45,13 @@ namespace AldeTor
             var type = (int)eventData.Type;
             // Only Count 0..3 fits the 8-bit layout. Any other type or count returns false without
             // a rescan.
-            if ((type != 2013 && type != 2014) || eventData.Count < 0 || eventData.Count >= 4)
+            if ((type != 2013 && type != 2014) || eventData.Count < 0 || eventData.Count >= MELDARIAReviveEventGroupManager.MaxGroups)
             {
                 return false;
             }
 
             // 2013 is count 0..3 at bits 0..3; 2014 is count 0..3 at bits 4..7.
-            int missingBit = 1 << ((type - 2013) * 4 + eventData.Count);
+            int missingBit = 1 << ((type - 2013) * MELDARIAReviveEventGroupManager.MaxGroups + eventData.Count);
             if ((_missingRefreshMask & missingBit) != 0)
             {
                 return false;

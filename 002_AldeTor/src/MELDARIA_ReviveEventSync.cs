@@ -120,7 +120,7 @@ namespace AldeTor
             // is pre-incremented, so the first packet carries 1.
             if (packet.Session == 0 || packet.Sequence == 0 || RetiredSessions.Contains(packet.Session) ||
                 (_remoteSession != 0 && _remoteSession != packet.Session) ||
-                (packet.EventType is not 2004 and not 2013 and not 2014) || packet.GroupIndex is < 0 or >= 4)
+                (packet.EventType is not 2004 and not 2013 and not 2014) || packet.GroupIndex is < 0 or >= MELDARIAReviveEventGroupManager.MaxGroups)
                 return;
             // The packet carries no events. The client runs its own configured list, and only if
             // its definition has the same type and count as the host's.
