@@ -178,7 +178,7 @@ internal sealed class MELDARIAReviveEventGroup
         return State.Enabled
             && State.Contains(slot)
             && Players[slot] is not null
-            && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)Players[slot]!).Pointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)player).Pointer;
+            && Players[slot]!.Pointer == player.Pointer;
     }
 
     /// <summary>
