@@ -280,12 +280,12 @@ internal static class MELDARIAType2005SidecarStore
         }
 
         // They take, in document order, the definitions that no exact match took.
-        Queue<MELDARIAType2005EventData> any = new(parsed.Where(left => bySignature.Values.Any(queue => queue.Contains(left))));
+        Queue<MELDARIAType2005EventData> fallback = new(parsed.Where(left => bySignature.Values.Any(queue => queue.Contains(left))));
         foreach (WardenObjectiveEventData actual in unmatched)
         {
-            if (any.Count > 0)
+            if (fallback.Count > 0)
             {
-                ByEventPointer[actual.Pointer] = any.Dequeue();
+                ByEventPointer[actual.Pointer] = fallback.Dequeue();
             }
         }
     }
