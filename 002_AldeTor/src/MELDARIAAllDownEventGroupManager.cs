@@ -42,7 +42,7 @@ namespace AldeTor
             GTFO.API.LevelAPI.OnBuildDone += SetupGroups;
         }
 
-        internal int AddPlayersToGroup(int groupIndex, System.Collections.Generic.IEnumerable<PlayerAgent> players, List<WardenObjectiveEventData> events)
+        internal int AddPlayersToGroup(int groupIndex, IEnumerable<PlayerAgent> players, List<WardenObjectiveEventData> events)
         {
             if (!TryGetGroup(groupIndex, out MELDARIAAllDownEventGroup? group) || group == null)
             {
